@@ -519,8 +519,8 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// onUpdate is raised only when reachability flips, availability flips or chw reports a
-        /// change. Availability means description read and paired. The flag given to chw is false
+        /// onUpdate is raised only when reachability flips, availability flips or setSession reports a
+        /// change. Availability means reachable, description read and paired. The flag given to setSession is false
         /// when unreachable or when the last power event was power_off or standby, and true
         /// otherwise, including before any power event.
         /// </summary>
@@ -537,12 +537,12 @@ namespace SOLNOTEC.Devices
                 _setReachable(nowReachable);
             }
 
-            bool connected = _described && isPaired;
+            bool connected = nowReachable && _described && isPaired;
             if (display.isAvailable != connected)
                 changed = true;
             display.isAvailable = connected;
 
-            if (display.chw(nowReachable && _powerState != @"power_off" && _powerState != @"standby"))
+            if (display.setSession(nowReachable && _powerState != @"power_off" && _powerState != @"standby"))
                 changed = true;
 
             if (changed)
@@ -888,7 +888,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Returns false only when GetVolume gets no reply; _poll and _pollTimedOut treat that as
         /// failure. A missing mute reply is tolerated. An unparsable volume becomes -1 and a
-        /// missing mute null, passed to chw in that form.
+        /// missing mute null, passed to setVolumeState in that form.
         /// </summary>
         private bool _readAudio()
         {
@@ -912,7 +912,7 @@ namespace SOLNOTEC.Devices
             if (parsedMuteText != string.Empty)
                 parsedMute = parsedMuteText != @"0";
 
-            if (display.chw(parsedVolume, parsedMute))
+            if (display.setVolumeState(parsedVolume, parsedMute))
                 onUpdate?.Invoke(display);
 
             return true;
@@ -1405,7 +1405,7 @@ namespace SOLNOTEC.Devices
                     {
                         lock (_stateLock)
                             _powerState = state;
-                        changed = display.chw(state == @"power_on");
+                        changed = display.setSession(state == @"power_on");
                     }
                 }
                 else if (base_ == @"dmr")
@@ -1426,7 +1426,7 @@ namespace SOLNOTEC.Devices
 
         /// <summary>
         /// Reads the val attribute of CurrentVolume and CurrentMute elements whose channel is
-        /// Master or missing; a later element overwrites an earlier one. Values not seen go to chw
+        /// Master or missing; a later element overwrites an earlier one. Values not seen go to setVolumeState
         /// as -1 and null. On a parse error the exception is reported and values found before it
         /// are still applied.
         /// </summary>
@@ -1461,7 +1461,7 @@ namespace SOLNOTEC.Devices
                 onException?.Invoke(@"SOLNOTECViera._parseLastChange()", ex);
             }
 
-            return display.chw(volume, mute);
+            return display.setVolumeState(volume, mute);
         }
 
         private VieraKeys _keys;
