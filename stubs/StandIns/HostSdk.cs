@@ -308,3 +308,32 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     }
   }
 }
+
+// Namespaces the driver's pages import; nothing in them is called.
+namespace Crestron.DeviceDrivers.EntityModel.Metadata.Prototypes
+{
+  internal static class Imported
+  {
+  }
+}
+
+namespace Crestron.DeviceDrivers.EntityModel.Lookup
+{
+  internal static class Imported
+  {
+  }
+}
+
+namespace Crestron.DeviceDrivers.SDK.EntityModel.Handlers
+{
+  internal static class Imported
+  {
+  }
+}
+
+namespace Crestron.DeviceDrivers.SDK.EntityModel.Configuration
+{
+  internal static class Imported
+  {
+  }
+}

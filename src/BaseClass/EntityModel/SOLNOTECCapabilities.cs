@@ -17,6 +17,10 @@ namespace SOLNOTEC.BaseClass.EntityModel
         public SOLNOTECMediaMenuButton mediaMenuButton { get; set; }
         public SOLNOTECMediaPlayback mediaPlayback { get; set; }
         public SOLNOTECMediaContentContext mediaContentContext { get; set; }
+        public SOLNOTECSecuritySystem securitySystem { get; set; }
+        public SOLNOTECSecuritySystemAreaContainer securitySystemAreaContainer { get; set; }
+        public SOLNOTECSecuritySystemArea securitySystemArea { get; set; }
+        public SOLNOTECSecuritySystemZone securitySystemZone { get; set; }
     }
 
     /// <summary>

@@ -18,6 +18,22 @@ namespace SOLNOTEC.SDK.EntityModel
     public partial class CPLLCSDKDeviceSecurity : ICPLLCDevicePage, ICPLLCDevice, ICPLLCDeviceExtension, IDisposable
     {
         /// <summary>
+        /// The security system the page presents.
+        /// </summary>
+        public SOLNOTECSecuritySystemDevice GetSecuritySystem()
+        {
+            return this._device;
+        }
+
+        /// <summary>
+        /// One line per faulted, bypassed, tampered and missing zone, each zone once.
+        /// </summary>
+        public IEnumerable<string> GetLastLevel()
+        {
+            return this.__GetLastLevel();
+        }
+
+        /// <summary>
         /// Gets the Last Level
         /// </summary>
         /// <returns></returns>

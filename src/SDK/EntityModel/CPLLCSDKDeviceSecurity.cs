@@ -30,7 +30,7 @@ namespace SOLNOTEC.SDK.EntityModel
 	/// a DDE configuration.  It requires the owning driver to implement the ICPLLCOwner interface.  
 	/// It details the use cases for Capability: securitySystem
 	/// </summary>
-	public class CPLLCSDKDeviceSecurity : ICPLLCDevicePage, ICPLLCDevice, ICPLLCDeviceExtension, IDisposable
+	public partial class CPLLCSDKDeviceSecurity : ICPLLCDevicePage, ICPLLCDevice, ICPLLCDeviceExtension, IDisposable
 	{
 		/// <summary>
 		/// Event names removed and re-created in establishEvents, where their descriptions say the

@@ -91,7 +91,7 @@ namespace SOLNOTEC.SDK.EntityModel
       onConsole?.Invoke($"{Device.Name} Arming Alarm {SOLNOTECSecuritySystem().armingMode}");
       // For example, when the arming mode is None, the burglar action only logs the mode and
       // returns, so no flag changes and Update is not called.
-      if (SOLNOTECSecuritySystem().armingMode == SOLNOTEC.BaseClass.Drivers.SOLNOTECSecuritySystem.SecuritySystemArmingModes.None)
+      if (SOLNOTECSecuritySystem().armingMode == SOLNOTECSecuritySystemArmingMode.None)
         return;
       setAlarm(Alarm.Burglar);
     }
