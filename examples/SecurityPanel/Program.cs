@@ -12,6 +12,7 @@ using Crestron.DeviceDrivers.SDK;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.BaseClass.EntityModel;
 using SOLNOTEC.SDK;
+using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.EntityModel;
 using Apply = Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction;
 
@@ -89,6 +90,14 @@ namespace SecurityPanel
 
         foreach (string line in driver.page.GetLastLevel())
           Console.WriteLine($"zone: {line}");
+        var scenes = new SOLNOTECListButtonsDevice { Name = "Scenes", buttons = new List<string> { "Home", "Away", "Night" } };
+        scenes.onButtonPressed = label => Console.WriteLine($"scenes received: {label}");
+        var interlock = new CPLLCSDKDeviceListInterlock(driver, scenes, "scene", 3);
+        interlock.setMode("Away");
+        Console.WriteLine($"interlocked list: {interlock.Current}; host presses scene2");
+        driver.RunAction("scene2", null);
+        Console.WriteLine($"interlocked list: {interlock.Current}");
+
         foreach (KeyValuePair<string, object> p in driver.GetPropertyValues().Where(p => p.Value as string != string.Empty).OrderBy(p => p.Key))
           Console.WriteLine($"property {p.Key} = {p.Value}");
       }

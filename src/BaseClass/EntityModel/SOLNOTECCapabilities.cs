@@ -21,6 +21,7 @@ namespace SOLNOTEC.BaseClass.EntityModel
         public SOLNOTECSecuritySystemAreaContainer securitySystemAreaContainer { get; set; }
         public SOLNOTECSecuritySystemArea securitySystemArea { get; set; }
         public SOLNOTECSecuritySystemZone securitySystemZone { get; set; }
+        public SOLNOTECPoolPart poolPart { get; set; }
     }
 
     /// <summary>
