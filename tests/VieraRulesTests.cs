@@ -49,6 +49,27 @@ namespace Tests
     }
 
     [Fact]
+    public void takenEventPortIsReportedAndAudioIsPolledInstead()
+    {
+      using (var rig = new TvRig())
+      {
+        var errors = new List<string>();
+        rig.viera.onError = errors.Add;
+        var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, TvRig.freePort());
+        taken.Start();
+        int port = ((System.Net.IPEndPoint)taken.LocalEndpoint).Port;
+
+        rig.viera.Link("127.0.0.1", rig.tvPort, null, null, port);
+        taken.Stop();
+
+        Assert.Equal(new[] { $"TCP port {port} blocked by existing listener" }, errors);
+        Assert.False(rig.viera.isListening);
+        Assert.DoesNotContain(rig.printed, line => line.StartsWith("subscribed "));
+        Assert.Equal("SOLNOTECViera._retryIn(225)", rig.console.Last(line => line.StartsWith("SOLNOTECViera._retryIn(")));
+      }
+    }
+
+    [Fact]
     public void subscriptionsAreRenewedAtThreeQuartersOfTheirTime()
     {
       using (var rig = new TvRig())

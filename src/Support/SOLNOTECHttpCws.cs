@@ -19,6 +19,13 @@ namespace SOLNOTEC.Support
     public Action onDuplicate;
     public Action<string, string> onRequest;
 
+    /// <summary>
+    /// Start errors that mean the prefix or its port is taken: the address is in use (Linux,
+    /// macOS, Windows sockets) or the prefix is registered already (Windows; 400 from the managed
+    /// listener).
+    /// </summary>
+    static readonly int[] taken = { 98, 48, (int)SocketError.AddressAlreadyInUse, 183, 32, 400 };
+
     HttpListener listener;
 
     public bool IsSupported
@@ -44,7 +51,7 @@ namespace SOLNOTEC.Support
       catch (HttpListenerException e)
       {
         onConsole?.Invoke($"SOLNOTECHttpCws.Link({prefix}) failed: {e.Message}");
-        if (e.ErrorCode == (int)SocketError.AddressAlreadyInUse || e.ErrorCode == 183)
+        if (Array.IndexOf(taken, e.ErrorCode) >= 0)
           onDuplicate?.Invoke();
         l.Close();
         return false;
