@@ -13,14 +13,12 @@ namespace SOLNOTEC.SDK.Extension
 {
     public class CPLLCSDKExtensionUIDropDown : CPLLCSDKExtensionUIBase
     {
-        readonly CPLLCSDKDeviceSettings settings;
         readonly List<string> events = new List<string>();
         List<string> choices = new List<string>();
 
         public CPLLCSDKExtensionUIDropDown(ICPLLCOwner owner, string name, int order, CPLLCSDKDeviceSettings settings)
             : base(owner, name, order)
         {
-            this.settings = settings;
         }
 
         public string SequenceName { get; set; } = string.Empty;
@@ -70,7 +68,7 @@ namespace SOLNOTEC.SDK.Extension
         public void establishProperties()
         {
             set(Name, Value);
-            set(Name + "Choices", string.Join("|", choices));
+            updateAvailable(choices);
         }
 
         public void establishActions()
