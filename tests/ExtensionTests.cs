@@ -1,9 +1,13 @@
 /*
- * The driver from its start, as the host drives it: configuration and connection, PIN pairing
- * through the PIN field, the licence gate, the host's debug flag, and the configuration rules.
+ * The driver from its start, as the host drives it: configuration and connection, source and app
+ * selection from the input-name and extra-apps fields, PIN pairing through the PIN field, the
+ * licence gate, the host's debug flag, and the configuration rules.
  */
+using System.Collections.Generic;
 using System.Linq;
 using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Data;
+using SOLNOTEC.Devices;
 using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.EntityModel.AV;
 using SOLNOTEC.SDK.Extension;
@@ -30,6 +34,34 @@ namespace Tests
         TvRig.waitFor(() => Equals(host.property(CPLLCSDKDeviceFlatPanelDisplay.ioVolume), 0.2), "the set's volume");
         Assert.True(host.driver.RunAction("powerToggle", null));
         TvRig.waitFor(() => host.printed.Contains("key NRC_CKEYPOWER-ONOFF"), "the power key");
+      }
+    }
+
+    [Fact]
+    public void routesToNamedInputsAndToAppsFromTheExtraAppsField()
+    {
+      using (var host = new HostRig(apps: new Dictionary<string, string> { { "Prime Video", "0A1B" } }))
+      {
+        host.driver.isLicensed = true;
+        host.set("HostNames", "Prime Video,YouTube=0387878700000014,Browser,Nothing");
+        host.set("tokenName2", "Console");
+        Assert.Null(host.configure());
+        TvRig.waitFor(() => Equals(host.property(available), true), "the display to read available");
+
+        string listed = (string)host.property(CPLLCSDKDeviceFlatPanelDisplay.ioSources);
+        Assert.Contains($"{VieraDisplay.hdmiId(2)}=Console, {VieraDisplay.hdmiId(3)}=", listed);
+        Assert.EndsWith($"{VieraDisplay.appId(1)}=Prime Video, {VieraDisplay.appId(2)}=YouTube, {VieraDisplay.appId(3)}=Browser, {VieraDisplay.appId(4)}=Nothing", listed);
+
+        host.driver.RunAction("route", new DriverEntityValue(VieraDisplay.hdmiId(2)));
+        TvRig.waitFor(() => Equals(host.property(CPLLCSDKDeviceFlatPanelDisplay.ioSource), VieraDisplay.hdmiId(2)), "HDMI 2 selected");
+        for (int slot = 1; slot <= 4; slot++)
+          host.driver.RunAction("route", new DriverEntityValue(VieraDisplay.appId(slot)));
+        host.driver.RunAction("route", new DriverEntityValue(VieraDisplay.hdmiId(3)));
+        TvRig.waitFor(() => host.printed.Contains("key NRC_CKEYHDMI3-ONOFF"), "the HDMI 3 key after the apps");
+
+        Assert.Contains("key NRC_CKEYHDMI2-ONOFF", host.printed);
+        Assert.Equal(new[] { "launch 040000 00 0A1B", "launch 050000 01 0387878700000014", "launch 040000 00 " + VieraDisplay.knownApps["Browser"] },
+          host.printed.Where(line => line.StartsWith("launch ")));
       }
     }
 

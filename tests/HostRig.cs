@@ -27,9 +27,9 @@ namespace Tests
     public readonly Television tv;
     public Extension driver;
 
-    public HostRig(bool encrypted = false)
+    public HostRig(bool encrypted = false, IDictionary<string, string> apps = null)
     {
-      tv = new Television(tvPort, encrypted, null, printed.Enqueue);
+      tv = new Television(tvPort, encrypted, apps, printed.Enqueue);
       tv.Start();
       driver = create(null);
     }

@@ -1,6 +1,6 @@
 /*
- * The rules the TV jobs rest on: key names, reply parsing, the set's app list and the
- * subscription renewal time.
+ * The rules the TV jobs rest on: key names, reply parsing, the set's app list, an app entry's
+ * launch id and the subscription renewal time.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -46,6 +46,15 @@ namespace Tests
         Assert.Equal("0A1B", found["netflix"]);
         Assert.Equal("0387878700000014", found["My TV"]);
       }
+    }
+
+    [Fact]
+    public void appEntryIdIsExplicitThenKnownElseEmpty()
+    {
+      Assert.Equal("YouTube", VieraDisplay.appName(" YouTube = 0387878700000014"));
+      Assert.Equal("0387878700000014", VieraDisplay.appFor(" YouTube = 0387878700000014"));
+      Assert.Equal(VieraDisplay.knownApps["Web Browser"], VieraDisplay.appFor("web-browser"));
+      Assert.Equal(string.Empty, VieraDisplay.appFor("Prime Video"));
     }
 
     [Fact]

@@ -15,14 +15,6 @@ namespace Tests
     const string powerKey = "key NRC_CKEYPOWER-ONOFF";
     const string upKey = "key NRC_CKEYCURSORUP-ONOFF";
 
-    static void route(VieraDisplay display, string source)
-    {
-      display.media.onRoute(new Dictionary<string, SOLNOTECMediaDeviceActiveRoute>
-      {
-        { VieraDisplay.cDisplay, new SOLNOTECMediaDeviceActiveRoute { Video = source } }
-      });
-    }
-
     /// <summary>
     /// Pairs with the PIN the stand-in shows, after a wrong PIN is refused; returns the saved ID and key.
     /// </summary>
@@ -157,32 +149,6 @@ namespace Tests
 
         TvRig.waitFor(() => rig.saw("key NRC_CKEYDIGIT7-ONOFF"), "digit 7");
         Assert.DoesNotContain(rig.printed, line => line.Contains("DIGIT1"));
-      }
-    }
-
-    [Fact]
-    public void selectsHdmiInputAndAppsByIdAndByName()
-    {
-      var apps = new Dictionary<string, string> { { "Netflix", "0A1B" }, { "YouTube", "0387878700000014" } };
-      using (var rig = new TvRig(apps: apps))
-      {
-        rig.link();
-        rig.display.build(null, new List<KeyValuePair<string, string>>
-        {
-          new KeyValuePair<string, string>("Netflix", "0a1b"),
-          new KeyValuePair<string, string>("YouTube", string.Empty),
-        });
-
-        route(rig.display, VieraDisplay.hdmiId(2));
-        TvRig.waitFor(() => rig.saw("key NRC_CKEYHDMI2-ONOFF"), "the HDMI 2 key");
-        Assert.Equal(VieraDisplay.hdmiId(2), rig.display.media.activeRoutes[VieraDisplay.cDisplay].Video);
-
-        route(rig.display, VieraDisplay.appId(1));
-        TvRig.waitFor(() => rig.saw("launch 040000 00 0a1b"), "the app launched by id");
-
-        route(rig.display, VieraDisplay.appId(2));
-        TvRig.waitFor(() => rig.saw("launch 050000 01 0387878700000014"), "the app launched by name");
-        Assert.Equal(VieraDisplay.appId(2), rig.display.media.activeRoutes[VieraDisplay.cAudioOut].Audio);
       }
     }
 

@@ -3,7 +3,8 @@
  * into an action the host can run by name, refused while the owner is unlicensed or the display
  * unavailable. A key action takes Pulse, High or Low as its value (Pulse when none), volumeSet a
  * level in the display's range, number a digit and route a source node. Update publishes
- * availability (only while licensed), power, volume, mute and the active source as properties.
+ * availability (only while licensed), power, volume, mute, the active source and the routable
+ * sources (each source id with its node name, in the display's order) as properties.
  */
 using System;
 using System.Collections.Generic;
@@ -23,6 +24,7 @@ namespace SOLNOTEC.SDK.EntityModel.AV
     public const string ioVolume = "displayVolume";
     public const string ioMute = "displayMute";
     public const string ioSource = "displaySource";
+    public const string ioSources = "displaySources";
 
     readonly ICPLLCOwner owner;
     readonly SOLNOTECFlatPanelDisplayDevice display;
@@ -32,6 +34,7 @@ namespace SOLNOTEC.SDK.EntityModel.AV
     readonly SOLNOTECProperty<double> volume;
     readonly SOLNOTECProperty<bool> mute;
     readonly SOLNOTECProperty<string> source;
+    readonly SOLNOTECProperty<string> sources;
 
     public Action<string> onConsole;
     public Action<string, Exception> onException;
@@ -45,6 +48,7 @@ namespace SOLNOTEC.SDK.EntityModel.AV
       volume = property<double>(ioVolume);
       mute = property<bool>(ioMute);
       source = property<string>(ioSource);
+      sources = property<string>(ioSources);
     }
 
     SOLNOTECProperty<T> property<T>(string key)
@@ -148,6 +152,8 @@ namespace SOLNOTEC.SDK.EntityModel.AV
         volume.Value = c.audioLevel?.relative ?? 0;
         mute.Value = c.audioLevel?.isMuted ?? false;
         source.Value = c.mediaDevice.activeRoutes?.Values.Select(r => r.Video).FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? string.Empty;
+        sources.Value = string.Join(", ", (c.mediaDevice.availableRoutes?.Values ?? Enumerable.Empty<SOLNOTECMediaDeviceAvailableRoute>())
+          .SelectMany(r => r.VideoSources.Concat(r.AudioSources)).Distinct().Select(id => $"{id}={c.mediaDevice.nodes[id].Name}"));
       }
     }
 

@@ -214,8 +214,9 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
     }
 
     /// <summary>
-    /// Splits the extra hosts field on commas or semicolons and drops blank entries. Example: "a,
-    /// b;;c " gives a, b and c, each paired with an empty value.
+    /// Splits the extra hosts field on commas or semicolons and drops blank entries; each entry
+    /// becomes its app name paired with its launch id: the id of a 'name=id' entry, else a known
+    /// app's id, else empty. Example: "a, b=1;;c " gives a, b paired with 1, and c.
     /// </summary>
     List<KeyValuePair<string, string>> getTokenPair()
     {
@@ -223,7 +224,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
         onConsole("----getTokenPair----");
 
       return (from m in (nd.getString(AttrKeyIPAddresses) ?? string.Empty).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => !String.IsNullOrEmpty(s))
-              select new KeyValuePair<string, string>(m, string.Empty)).ToList();
+              select new KeyValuePair<string, string>(VieraDisplay.appName(m), VieraDisplay.appFor(m))).ToList();
     }
 
     protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
