@@ -1047,12 +1047,13 @@ namespace SOLNOTEC.Devices
                         sendInner = @"<X_ApplicationId>" + appId + @"</X_ApplicationId><X_EncInfo>" + keys.encrypt(cmd) + @"</X_EncInfo>";
                     }
 
-                    // The operation element carries an empty X_ApplicationId before the inner
-                    // content, and SOAPAction names the same URN and operation.
-                    string envelope = @"<u:" + sendOperation + @" xmlns:u=""" + urn + @"""><X_ApplicationId></X_ApplicationId>"
-                                      + sendInner + @"</u:" + sendOperation + @">";
+                    // The operation element, in a SOAP envelope, carries an empty X_ApplicationId
+                    // before the inner content, and SOAPAction names the same URN and operation.
+                    string envelope = @"<?xml version=""1.0"" encoding=""utf-8""?><s:Envelope xmlns:s=""http://schemas.xmlsoap.org/soap/envelope/"" s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/""><s:Body>"
+                                      + @"<u:" + sendOperation + @" xmlns:u=""urn:" + urn + @"""><X_ApplicationId></X_ApplicationId>"
+                                      + sendInner + @"</u:" + sendOperation + @"></s:Body></s:Envelope>";
                     var headers = new Dictionary<string, string>();
-                    headers.Add(@"SOAPAction", @"""" + urn + @"#" + sendOperation + @"""");
+                    headers.Add(@"SOAPAction", @"""urn:" + urn + @"#" + sendOperation + @"""");
                     headers.Add(@"X-CppEncrypt", @"SUE_ok");
 
                     response = _http.sendString(@"POST", _url(path), envelope, headers, @"text/xml; charset=""utf-8""");
@@ -1377,7 +1378,7 @@ namespace SOLNOTEC.Devices
         /// Runs on the listener's thread. The last path segment picks the service: .../notify/nrc/
         /// gives nrc. While unreachable the body is ignored and a poll is queued. An nrc event's
         /// EventLogList text, lower-cased, becomes the power state used by _updateReachable; a dmr
-        /// event's X_ApplicationList text is parsed for volume and mute.
+        /// event's LastChange text is parsed for volume and mute.
         /// </summary>
         private void _onEvent(string path, string body)
         {
@@ -1410,7 +1411,7 @@ namespace SOLNOTEC.Devices
                 }
                 else if (base_ == @"dmr")
                 {
-                    string lastChange = value(body, @"X_ApplicationList");
+                    string lastChange = value(body, @"LastChange");
                     if (lastChange != string.Empty)
                         changed = _parseLastChange(lastChange);
                 }

@@ -141,7 +141,7 @@ namespace TvStandIn
           if (context.Request.HttpMethod == "GET" && path == "nrc/sdd_0.xml")
             reply = description();
           else if (context.Request.HttpMethod == "POST" && (path == "nrc/control_0" || path == "dmr/control_0"))
-            reply = soap(path.Substring(0, 3), body, out status);
+            reply = soap(path.Substring(0, 3), body, context.Request.Headers["SOAPAction"], out status);
           else if (context.Request.HttpMethod == "SUBSCRIBE" && (path == "nrc/event_0" || path == "dmr/event_0"))
             subscribed = subscribe(path.Substring(0, 3), context.Request, context.Response, out status);
           else
@@ -174,18 +174,20 @@ namespace TvStandIn
     }
 
     /// <summary>
-    /// The request is the operation element itself, or a SOAP envelope holding it.
+    /// The request is a SOAP envelope holding the operation element; the element's namespace and
+    /// the quoted SOAPAction header must both name this service, else the action is invalid.
     /// </summary>
-    string soap(string service, string body, out int status)
+    string soap(string service, string body, string soapAction, out int status)
     {
       XmlElement operation = parse(body);
-      if (operation.LocalName == "Envelope" || operation.LocalName == "Body")
-        operation = operation.SelectSingleNode("//*[local-name()='Body']/*") as XmlElement;
+      operation = operation.LocalName == "Envelope" ? operation.SelectSingleNode("*[local-name()='Body']/*") as XmlElement : null;
 
       string urn = service == "nrc" ? nrcUrn : dmrUrn;
       string name = operation?.LocalName ?? string.Empty;
-      string inner;
-      string error = run(service, name, operation, false, out inner);
+      string inner = string.Empty;
+      string error = operation == null || operation.NamespaceURI != urn || soapAction != $"\"{urn}#{name}\""
+        ? "401 Invalid Action"
+        : run(service, name, operation, false, out inner);
       if (error != null)
       {
         status = 500;
@@ -407,8 +409,8 @@ namespace TvStandIn
         targets = subscribers.Where(s => s.Value.Key == service && (onlySid == null || s.Key == onlySid)).ToList();
         string property = service == "nrc"
           ? $"<EventLogList>{power}</EventLogList>"
-          : "<X_ApplicationList>" + SecurityElement.Escape($"<Event><InstanceID val=\"0\"><CurrentVolume channel=\"Master\" val=\"{volume}\"/>"
-                                                          + $"<CurrentMute channel=\"Master\" val=\"{(mute ? 1 : 0)}\"/></InstanceID></Event>") + "</X_ApplicationList>";
+          : "<LastChange>" + SecurityElement.Escape($"<Event><InstanceID val=\"0\"><CurrentVolume channel=\"Master\" val=\"{volume}\"/>"
+                                                          + $"<CurrentMute channel=\"Master\" val=\"{(mute ? 1 : 0)}\"/></InstanceID></Event>") + "</LastChange>";
         body = "<?xml version=\"1.0\"?><e:propertyset xmlns:e=\"urn:schemas-upnp-org:event-1-0\"><e:property>" + property + "</e:property></e:propertyset>";
       }
 

@@ -177,6 +177,7 @@ namespace SOLNOTEC.SDK.EntityModel
 			catch (Exception ex)
 			{
 				onException?.Invoke(SOLNOTECStatic.mPle + _device?.Name + SOLNOTECStatic.mKeY, ex);
+				throw;
 			}
 		}
 		#endregion
