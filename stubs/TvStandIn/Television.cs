@@ -410,7 +410,7 @@ namespace TvStandIn
         string property = service == "nrc"
           ? $"<EventLogList>{power}</EventLogList>"
           : "<LastChange>" + SecurityElement.Escape($"<Event><InstanceID val=\"0\"><CurrentVolume channel=\"Master\" val=\"{volume}\"/>"
-                                                          + $"<CurrentMute channel=\"Master\" val=\"{(mute ? 1 : 0)}\"/></InstanceID></Event>") + "</LastChange>";
+                                                   + $"<CurrentMute channel=\"Master\" val=\"{(mute ? 1 : 0)}\"/></InstanceID></Event>") + "</LastChange>";
         body = "<?xml version=\"1.0\"?><e:propertyset xmlns:e=\"urn:schemas-upnp-org:event-1-0\"><e:property>" + property + "</e:property></e:propertyset>";
       }
 
