@@ -37,11 +37,6 @@ namespace SOLNOTEC.SDK.Device
             return this.buttons;
         }
 
-        public IEnumerable<CPLLCSDKExtensionUIButton> GetExtensions()
-        {
-            return this.__GetExtensions();
-        }
-
         public void Dispose()
         {
             foreach (CPLLCSDKExtensionUIButton button in this.GetExtensions())

@@ -17,7 +17,7 @@ namespace SOLNOTEC.SDK.Device
         /// Gets the Extensions
         /// </summary>
         /// <returns></returns>
-        private IEnumerable<CPLLCSDKExtensionUIButton> __GetExtensions()
+        public IEnumerable<CPLLCSDKExtensionUIButton> GetExtensions()
         {
             yield return this.GetPrimaryButton();
             yield return this.GetSecondaryButton();

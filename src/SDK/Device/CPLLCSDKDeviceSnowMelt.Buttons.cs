@@ -29,11 +29,6 @@ namespace SOLNOTEC.SDK.Device
             return this.secondary;
         }
 
-        public IEnumerable<CPLLCSDKExtensionUIButton> GetExtensions()
-        {
-            return this.__GetExtensions();
-        }
-
         public void Dispose()
         {
             foreach (CPLLCSDKExtensionUIButton button in this.GetExtensions())

@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Device
         /// Gets the Extensions
         /// </summary>
         /// <returns></returns>
-        private IEnumerable<CPLLCSDKExtensionUIButton> __GetExtensions()
+        public IEnumerable<CPLLCSDKExtensionUIButton> GetExtensions()
         {
             // The sequence always has exactly two elements, and each getter runs only when its
             // element is read.

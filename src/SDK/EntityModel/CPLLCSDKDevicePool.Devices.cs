@@ -24,11 +24,6 @@ namespace SOLNOTEC.SDK.EntityModel
             return this.devices;
         }
 
-        public IEnumerable<KeyValuePair<SOLNOTECBaseDevice, SOLNOTECPoolPartValue>> GetSettableValues()
-        {
-            return this.__GetSettableValues();
-        }
-
         public void Dispose()
         {
             this.devices.Clear();

@@ -19,7 +19,7 @@ namespace SOLNOTEC.SDK.EntityModel
         /// Gets the Settable Values
         /// </summary>
         /// <returns></returns>
-        private IEnumerable<KeyValuePair<SOLNOTECBaseDevice, SOLNOTECPoolPartValue>> __GetSettableValues()
+        public IEnumerable<KeyValuePair<SOLNOTECBaseDevice, SOLNOTECPoolPartValue>> GetSettableValues()
         {
             foreach (SOLNOTECBaseDevice device in this.GetPoolDevices())
             {

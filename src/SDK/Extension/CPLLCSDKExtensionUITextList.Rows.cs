@@ -32,11 +32,6 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIButton Next { get; }
         public List<CPLLCSDKExtensionUITextDisplay> Rows { get; }
 
-        public IEnumerable<CPLLCSDKExtensionUIBase> GetSignal()
-        {
-            return __GetSignal();
-        }
-
         /// <summary>
         /// Hands the list's logging to its elements, and the paging buttons their actions.
         /// </summary>

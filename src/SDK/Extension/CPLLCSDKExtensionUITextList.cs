@@ -15,7 +15,7 @@ namespace SOLNOTEC.SDK.Extension
         /// Gets the Signal
         /// </summary>
         /// <returns></returns>
-        private IEnumerable<CPLLCSDKExtensionUIBase> __GetSignal()
+        public IEnumerable<CPLLCSDKExtensionUIBase> GetSignal()
         {
             // Each of the three optional elements is left out when null rather than yielded as
             // null.

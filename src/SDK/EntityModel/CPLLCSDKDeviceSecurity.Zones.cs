@@ -26,18 +26,10 @@ namespace SOLNOTEC.SDK.EntityModel
         }
 
         /// <summary>
-        /// One line per faulted, bypassed, tampered and missing zone, each zone once.
-        /// </summary>
-        public IEnumerable<string> GetLastLevel()
-        {
-            return this.__GetLastLevel();
-        }
-
-        /// <summary>
         /// Gets the Last Level
         /// </summary>
         /// <returns></returns>
-        private IEnumerable<string> __GetLastLevel()
+        public IEnumerable<string> GetLastLevel()
         {
             // Because this runs inside the iterator, the message is sent when enumeration starts,
             // not when the method is called, and only if onConsole is set.
