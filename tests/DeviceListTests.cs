@@ -41,7 +41,7 @@ namespace Tests
 
       protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
       {
-        return new CPLLCSDKExtensionUIButtonList(ipj(), ipk().coverType, 100, item, number);
+        return new CPLLCSDKExtensionUIButtonList(getOwner(), getSettings().coverType, 100, item, number);
       }
     }
 

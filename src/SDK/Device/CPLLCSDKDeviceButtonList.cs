@@ -27,20 +27,20 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(owner, ipk().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(owner, getSettings().coverType, 100, item, number);
         }
 
-        protected SOLNOTECListButtonsDevice ddc()
+        protected SOLNOTECListButtonsDevice getDevice()
         {
             return device;
         }
 
-        protected ICPLLCOwner ipj()
+        protected ICPLLCOwner getOwner()
         {
             return owner;
         }
 
-        protected CPLLCSDKDeviceSettings ipk()
+        protected CPLLCSDKDeviceSettings getSettings()
         {
             return owner.Settings;
         }

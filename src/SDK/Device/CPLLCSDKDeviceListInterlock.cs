@@ -34,8 +34,8 @@ namespace SOLNOTEC.SDK.Device
         {
             // The console callback is optional. When nothing is subscribed, no message is written,
             // but the list is still created.
-            this.onConsole?.Invoke(string.Format("CPLLCSDKDeviceListInterlock : {0} Item{1}:{2}", this.ddc().Name, item, number));
-            return new CPLLCSDKExtensionUIListInterlock(this.ipj(), this.ipk().coverType, 100, item, number);
+            this.onConsole?.Invoke(string.Format("CPLLCSDKDeviceListInterlock : {0} Item{1}:{2}", this.getDevice().Name, item, number));
+            return new CPLLCSDKExtensionUIListInterlock(this.getOwner(), this.getSettings().coverType, 100, item, number);
         }
 
         #endregion
@@ -57,7 +57,7 @@ namespace SOLNOTEC.SDK.Device
         {
             // The log line is written before the mode is forwarded. If _list is not an interlock
             // list, the mode appears in the log but is never applied.
-            this.onConsole?.Invoke("CPLLCSDKDeviceListInterlock : " + this.ddc().Name + " Set Mode:" + mode);
+            this.onConsole?.Invoke("CPLLCSDKDeviceListInterlock : " + this.getDevice().Name + " Set Mode:" + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }

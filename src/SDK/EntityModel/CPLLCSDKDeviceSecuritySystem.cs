@@ -67,15 +67,15 @@ namespace SOLNOTEC.SDK.EntityModel
         // An action is added only when the capability has the matching property. The clear action
         // depends on hasIsAlarmActive rather than on any single alarm.
         if (securitySystem.hasIsBurglarAlarmActive)
-          SOLNOTECAction.SQ(Entity(), cnBurglarAlarm, $"When {Device.Name} security system burglar alarm is enabled").onExecuted += (property, value) => ArmingAlarm();
+          SOLNOTECAction.Add(Entity(), cnBurglarAlarm, $"When {Device.Name} security system burglar alarm is enabled").onExecuted += (property, value) => ArmingAlarm();
         if (securitySystem.hasIsFireAlarmActive)
-          SOLNOTECAction.SQ(Entity(), cnFireAlarm, $"When {Device.Name} security system fire alarm is enabled").onExecuted += (property, value) => { setAlarm(Alarm.Fire); };
+          SOLNOTECAction.Add(Entity(), cnFireAlarm, $"When {Device.Name} security system fire alarm is enabled").onExecuted += (property, value) => { setAlarm(Alarm.Fire); };
         if (securitySystem.hasIsMedicalAlarmActive)
-          SOLNOTECAction.SQ(Entity(), cnMedicalAlarm, $"When {Device.Name} security system medical alarm is enabled").onExecuted += (property, value) => { setAlarm(Alarm.Medical); };
+          SOLNOTECAction.Add(Entity(), cnMedicalAlarm, $"When {Device.Name} security system medical alarm is enabled").onExecuted += (property, value) => { setAlarm(Alarm.Medical); };
         if (securitySystem.hasIsTamperAlarmActive)
-          SOLNOTECAction.SQ(Entity(), cnTamperAlarm, $"When {Device.Name} security system tamper alarm is enabled").onExecuted += (property, value) => { setAlarm(Alarm.Tamper); };
+          SOLNOTECAction.Add(Entity(), cnTamperAlarm, $"When {Device.Name} security system tamper alarm is enabled").onExecuted += (property, value) => { setAlarm(Alarm.Tamper); };
         if (securitySystem.hasIsAlarmActive)
-          SOLNOTECAction.SQ(Entity(), cnClearAlarms, $"When {Device.Name} security system clear alarms command is requested").onExecuted += (property, value) => clearAlarms();
+          SOLNOTECAction.Add(Entity(), cnClearAlarms, $"When {Device.Name} security system clear alarms command is requested").onExecuted += (property, value) => clearAlarms();
 
         // Lets listeners know that the entity's set of actions has just changed.
         Entity().Entity.RaiseDefinitionChangedEvent();

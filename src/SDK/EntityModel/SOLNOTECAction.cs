@@ -1,5 +1,5 @@
 /*
- * An action of the driver's entity that the host runs by name: SQ adds it and returns it so the
+ * An action of the driver's entity that the host runs by name: Add adds it and returns it so the
  * caller can attach onExecuted, which gets the action's name and the value the host ran it with.
  */
 using System;
@@ -12,7 +12,7 @@ namespace SOLNOTEC.SDK.EntityModel
   {
     public Action<string, DriverEntityValue?> onExecuted;
 
-    public static SOLNOTECAction SQ(ICPLLCOwner owner, string name, string text)
+    public static SOLNOTECAction Add(ICPLLCOwner owner, string name, string text)
     {
       var action = new SOLNOTECAction();
       owner.Entity.AddAction(name, text, value => action.onExecuted?.Invoke(name, value));

@@ -116,7 +116,7 @@ namespace SOLNOTEC.SDK.Extension
         public void establishActions()
         {
             SOLNOTECAction.Remove(owner, Name);
-            SOLNOTECAction.SQ(owner, Name, $"Press {Name}").onExecuted += (action, value) =>
+            SOLNOTECAction.Add(owner, Name, $"Press {Name}").onExecuted += (action, value) =>
             {
                 onConsole?.Invoke($"CPLLCSDKExtensionUIButton {Name} pressed");
                 try

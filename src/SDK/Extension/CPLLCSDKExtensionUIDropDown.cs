@@ -74,7 +74,7 @@ namespace SOLNOTEC.SDK.Extension
         public void establishActions()
         {
             SOLNOTECAction.Remove(owner, Name);
-            SOLNOTECAction.SQ(owner, Name, $"Chooses {Name}").onExecuted += (action, value) => choose(value?.ToString() ?? string.Empty);
+            SOLNOTECAction.Add(owner, Name, $"Chooses {Name}").onExecuted += (action, value) => choose(value?.ToString() ?? string.Empty);
         }
 
         public void establishEvents()

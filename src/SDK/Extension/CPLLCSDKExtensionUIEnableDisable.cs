@@ -44,7 +44,7 @@ namespace SOLNOTEC.SDK.Extension
         public void establishActions()
         {
             SOLNOTECAction.Remove(owner, Name);
-            SOLNOTECAction.SQ(owner, Name, $"Enables or disables the page ({Name})").onExecuted += (action, value) =>
+            SOLNOTECAction.Add(owner, Name, $"Enables or disables the page ({Name})").onExecuted += (action, value) =>
             {
                 apply(parse(value?.ToString()));
                 onValueChanged?.Invoke(State);

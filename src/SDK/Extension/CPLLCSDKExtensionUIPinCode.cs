@@ -68,9 +68,9 @@ namespace SOLNOTEC.SDK.Extension
         public void establishActions()
         {
             SOLNOTECAction.Remove(owner, Name + "Enter");
-            SOLNOTECAction.SQ(owner, Name + "Enter", "Unlocks the page with its PIN").onExecuted += (action, value) => enter(value?.ToString());
+            SOLNOTECAction.Add(owner, Name + "Enter", "Unlocks the page with its PIN").onExecuted += (action, value) => enter(value?.ToString());
             SOLNOTECAction.Remove(owner, Name + "Lock");
-            SOLNOTECAction.SQ(owner, Name + "Lock", "Locks the page").onExecuted += (action, value) => lockPage();
+            SOLNOTECAction.Add(owner, Name + "Lock", "Locks the page").onExecuted += (action, value) => lockPage();
         }
 
         public void establishEvents()

@@ -124,7 +124,7 @@ namespace SOLNOTEC.SDK.EntityModel.AV
     void bind(string name, Action<DriverEntityValue?> run)
     {
       actions.Add(name);
-      SOLNOTECAction.SQ(owner, name, $"{display.Name} {name}").onExecuted += (action, value) =>
+      SOLNOTECAction.Add(owner, name, $"{display.Name} {name}").onExecuted += (action, value) =>
       {
         if (!owner.isLicensed || !display.isAvailable)
         {
