@@ -135,7 +135,7 @@ namespace Tests
       {
         host.set("TVPort", 80);
         Assert.Equal(CPLLCSDKConfiguration.cOutOfRange, host.apply(Apply.TestValuesForStep)["TVPort"]);
-        Assert.Equal(55010, host.driver.nd.getLong("TVPort"));
+        Assert.Equal(55010, host.driver.Configuration.getLong("TVPort"));
         host.values.Remove("TVPort");
 
         host.set(PropertyKeys.Host, "tv.invalid");

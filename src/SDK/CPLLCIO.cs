@@ -1,7 +1,8 @@
 /*
  * Configuration helpers shared by the drivers: whether the code runs under a debugger, the host's
  * items filled in from their defaults, the standard property keys, and the errors that mark fields
- * invalid. An error goes on the fields named for it with nd.errorsOn, otherwise under its own key.
+ * invalid. An error goes on the fields named for it with Configuration.errorsOn, otherwise under
+ * its own key.
  */
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -34,29 +35,29 @@ namespace SOLNOTEC.SDK
           item.Value = item.Default;
     }
 
-    public static void invalidIPAddress(Dictionary<string, string> eDict, CPLLCSDKConfiguration nd)
+    public static void invalidIPAddress(Dictionary<string, string> eDict, CPLLCSDKConfiguration configuration)
     {
-      invalid(eDict, nd, "uix.invalidIPAddress");
+      invalid(eDict, configuration, "uix.invalidIPAddress");
     }
 
-    public static void invalidUsernamePassword(Dictionary<string, string> eDict, CPLLCSDKConfiguration nd)
+    public static void invalidUsernamePassword(Dictionary<string, string> eDict, CPLLCSDKConfiguration configuration)
     {
-      invalid(eDict, nd, "uix.invalidUsernamePassword");
+      invalid(eDict, configuration, "uix.invalidUsernamePassword");
     }
 
-    public static void invalidToken(Dictionary<string, string> eDict, CPLLCSDKConfiguration nd)
+    public static void invalidToken(Dictionary<string, string> eDict, CPLLCSDKConfiguration configuration)
     {
-      invalid(eDict, nd, "uix.invalidToken");
+      invalid(eDict, configuration, "uix.invalidToken");
     }
 
-    public static void invalidURL(Dictionary<string, string> eDict, CPLLCSDKConfiguration nd)
+    public static void invalidURL(Dictionary<string, string> eDict, CPLLCSDKConfiguration configuration)
     {
-      invalid(eDict, nd, "uix.invalidURL");
+      invalid(eDict, configuration, "uix.invalidURL");
     }
 
-    static void invalid(Dictionary<string, string> eDict, CPLLCSDKConfiguration nd, string error)
+    static void invalid(Dictionary<string, string> eDict, CPLLCSDKConfiguration configuration, string error)
     {
-      foreach (string key in nd.errorFields(error))
+      foreach (string key in configuration.errorFields(error))
         eDict[key] = error;
     }
   }

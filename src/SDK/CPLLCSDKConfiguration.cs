@@ -1,7 +1,7 @@
 /*
- * The driver's configuration fields (nd). Text and number fields become items of the host's
- * definition, with a default and, for numbers, a range; saved fields are hidden values that the
- * driver stores through the host's configuration controller, so that they come back with the
+ * The driver's configuration fields (Configuration). Text and number fields become items of the
+ * host's definition, with a default and, for numbers, a range; saved fields are hidden values that
+ * the driver stores through the host's configuration controller, so that they come back with the
  * restore step. Values arrive from the host's configuration passes, and a number outside its range
  * is refused with uix.outOfRange.
  */
@@ -122,7 +122,7 @@ namespace SOLNOTEC.SDK
     /// </summary>
     public void storeSaved(string key, object value, DataDrivenConfigurationController controller)
     {
-      onConsole?.Invoke($"nd.storeSaved({key})");
+      onConsole?.Invoke($"Configuration.storeSaved({key})");
       lock (fields)
         fields[key] = new Field { Value = value };
       controller?.SaveValue(key, new DriverEntityValue(value));
@@ -149,7 +149,7 @@ namespace SOLNOTEC.SDK
     /// </summary>
     internal bool setValue(string key, DriverEntityValue? value, out string error)
     {
-      onConsole?.Invoke($"nd.setValue({key})");
+      onConsole?.Invoke($"Configuration.setValue({key})");
       error = null;
       string text = value?.ToString() ?? string.Empty;
       lock (fields)

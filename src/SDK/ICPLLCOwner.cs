@@ -1,7 +1,7 @@
 /*
  * The contracts between a driver and the SDK pieces it holds. The owner is the driver's extension:
- * it holds the settings, the configuration helper (nd), the properties and licence state that
- * pages and device models read and write. The other interfaces only mark what a piece is.
+ * it holds the settings, the configuration helper (Configuration), the properties and licence state
+ * that pages and device models read and write. The other interfaces only mark what a piece is.
  */
 using System.Collections.Generic;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -11,7 +11,7 @@ namespace SOLNOTEC.SDK
   public interface ICPLLCOwner
   {
     CPLLCSDKDeviceSettings Settings { get; }
-    CPLLCSDKConfiguration nd { get; }
+    CPLLCSDKConfiguration Configuration { get; }
     Extension.CPLLCSDKExtensionBase Base { get; }
     BaseDriverEntity Entity { get; }
     Dictionary<string, ICPLLCProperty> Properties { get; }

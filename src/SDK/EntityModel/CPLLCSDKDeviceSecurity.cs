@@ -318,7 +318,7 @@ namespace SOLNOTEC.SDK.EntityModel
 				/* Custom attributes */
 				if (_hasCode == true)
 				{
-					_owner.nd.addString(ioCode, SOLNOTECStatic.iaCode, SOLNOTECStatic.incode);
+					_owner.Configuration.addString(ioCode, SOLNOTECStatic.iaCode, SOLNOTECStatic.incode);
 				}
 
 				/* External configuration items */
@@ -350,7 +350,7 @@ namespace SOLNOTEC.SDK.EntityModel
 			enableDisableUI(_enableDisable?.State ?? true);
 
 			/* Custom attributes */
-			_armingLast = (_hasCode == true ? _owner.nd.getString(ioCode) ?? string.Empty : string.Empty).Trim();
+			_armingLast = (_hasCode == true ? _owner.Configuration.getString(ioCode) ?? string.Empty : string.Empty).Trim();
 			_arming.retrieveAttributes(_device.isAvailable == true ? securityMode() : string.Empty);
 
 			/* Reset any events fired */

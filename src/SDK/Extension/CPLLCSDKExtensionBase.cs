@@ -1,10 +1,11 @@
 /*
  * The base of every driver's extension: the entity the host creates and drives, and the owner its
- * pages and device models work through. A configuration pass puts the host's values into nd and
- * Attributes, each with whether it changed, collects errors in eDict (field key to error key) and
- * hands them back to the host; the restore step marks nd restored. Fields are registered between
- * beginExtension and endExtension, which makes the configuration controller the host applies
- * values through. The licence state is reported, errors go to the host's log.
+ * pages and device models work through. A configuration pass puts the host's values into
+ * Configuration and Attributes, each with whether it changed, collects errors in eDict (field key
+ * to error key) and hands them back to the host; the restore step marks Configuration restored.
+ * Fields are registered between beginExtension and endExtension, which makes the configuration
+ * controller the host applies values through. The licence state is reported, errors go to the
+ * host's log.
  */
 using System;
 using System.Collections.Generic;
@@ -46,7 +47,7 @@ namespace SOLNOTEC.SDK.Extension
             this.version = version;
             Resources = resources;
             ControllerId = args.ControllerId;
-            nd = new CPLLCSDKConfiguration(args);
+            Configuration = new CPLLCSDKConfiguration(args);
         }
 
         public Action<string> onConsole;
@@ -55,7 +56,7 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKDeviceSettings Settings { get; set; }
         public BaseDriverEntity Entity { get; set; }
         public CPLLCSDKExtensionBase Base { get; set; }
-        public CPLLCSDKConfiguration nd { get; }
+        public CPLLCSDKConfiguration Configuration { get; }
         public DriverImplementationResources Resources { get; }
         public string ControllerId { get; }
         public Dictionary<string, ICPLLCProperty> Properties { get; } = new Dictionary<string, ICPLLCProperty>();
@@ -125,17 +126,17 @@ namespace SOLNOTEC.SDK.Extension
 
         public void beginExtension(bool property, bool items)
         {
-            nd.begin(items);
+            Configuration.begin(items);
             if (property)
                 establishPropertiesMain();
         }
 
         public void endExtension(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
-            nd.begin(true);
-            CPLLCIO.fillIn(nd.Args.Definition.Items);
-            ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, func);
-            nd.ConfigurationController = ConfigurationController;
+            Configuration.begin(true);
+            CPLLCIO.fillIn(Configuration.Args.Definition.Items);
+            ConfigurationController = new DelegateDataDrivenConfigurationController(Configuration.Args, func);
+            Configuration.ConfigurationController = ConfigurationController;
         }
 
         /// <summary>
@@ -146,16 +147,16 @@ namespace SOLNOTEC.SDK.Extension
         {
             if (Settings.isTcp)
             {
-                nd.addString(PropertyKeys.Host, "Host", "Host name or IP address", Settings.defHost);
-                nd.addNumber(PropertyKeys.Port, "Port", "TCP port", Settings.defPort, 1, 65535);
+                Configuration.addString(PropertyKeys.Host, "Host", "Host name or IP address", Settings.defHost);
+                Configuration.addNumber(PropertyKeys.Port, "Port", "TCP port", Settings.defPort, 1, 65535);
             }
             if (Settings.hasLogin)
             {
-                nd.addString(PropertyKeys.Username, "Username", "User name", string.Empty);
-                nd.addString(PropertyKeys.Password, "Password", "Password", string.Empty, false, true);
+                Configuration.addString(PropertyKeys.Username, "Username", "User name", string.Empty);
+                Configuration.addString(PropertyKeys.Password, "Password", "Password", string.Empty, false, true);
             }
             if (Settings.promptPolling)
-                nd.addPolling(60, 10, 3600);
+                Configuration.addPolling(60, 10, 3600);
         }
 
         public void removePropertiesUI()
@@ -196,13 +197,13 @@ namespace SOLNOTEC.SDK.Extension
             foreach (KeyValuePair<string, DriverEntityValue?> value in values ?? new Dictionary<string, DriverEntityValue?>())
             {
                 string error;
-                Attributes[value.Key] = new CPLLCSDKAttribute { Changed = nd.setValue(value.Key, value.Value, out error) };
+                Attributes[value.Key] = new CPLLCSDKAttribute { Changed = Configuration.setValue(value.Key, value.Value, out error) };
                 if (error != null)
                     eDict[value.Key] = error;
             }
 
             if (action == DataDrivenConfigurationController.ApplyConfigurationAction.RestoreValues)
-                nd.isRestored = true;
+                Configuration.isRestored = true;
 
             return handleApplyConfigurationItemsReturn();
         }

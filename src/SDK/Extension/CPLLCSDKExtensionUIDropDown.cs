@@ -53,7 +53,7 @@ namespace SOLNOTEC.SDK.Extension
         public void establishAttributes()
         {
             if (hasSave)
-                owner.nd.addSaved(Name, string.Empty);
+                owner.Configuration.addSaved(Name, string.Empty);
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void retrieveAttributes(string current)
         {
-            string saved = hasSave ? owner.nd.getSaved(Name, string.Empty) : string.Empty;
+            string saved = hasSave ? owner.Configuration.getSaved(Name, string.Empty) : string.Empty;
             setValue(saved != string.Empty ? saved : current);
         }
 
@@ -102,7 +102,7 @@ namespace SOLNOTEC.SDK.Extension
             if (hasChoiceEvents)
                 owner.Entity.RaiseEvent(SequenceName + choice);
             if (hasSave)
-                owner.nd.storeSaved(Name, choice, owner.nd.ConfigurationController);
+                owner.Configuration.storeSaved(Name, choice, owner.Configuration.ConfigurationController);
             try
             {
                 onValueChanged?.Invoke(choice);

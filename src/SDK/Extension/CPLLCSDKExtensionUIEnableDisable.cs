@@ -23,12 +23,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public void establishAttributes()
         {
-            owner.nd.addString(Name, Name, "false disables the page", "true");
+            owner.Configuration.addString(Name, Name, "false disables the page", "true");
         }
 
         public void retrieveAttributes()
         {
-            apply(parse(owner.nd.getString(Name)));
+            apply(parse(owner.Configuration.getString(Name)));
         }
 
         static bool parse(string text)

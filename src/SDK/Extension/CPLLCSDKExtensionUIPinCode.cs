@@ -51,12 +51,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public void establishAttributes()
         {
-            owner.nd.addString(Name, "PIN code", "PIN that unlocks the page, empty for none", string.Empty, false, true);
+            owner.Configuration.addString(Name, "PIN code", "PIN that unlocks the page, empty for none", string.Empty, false, true);
         }
 
         public void retrieveAttributes()
         {
-            code = (owner.nd.getString(Name) ?? string.Empty).Trim();
+            code = (owner.Configuration.getString(Name) ?? string.Empty).Trim();
             lockPage();
         }
 

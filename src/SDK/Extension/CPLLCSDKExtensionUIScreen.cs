@@ -20,12 +20,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public void establishAttributes()
         {
-            owner.nd.addString(Name, "Title", "Title of the page", string.IsNullOrEmpty(settings.uiTitle) ? device.Name : settings.uiTitle);
+            owner.Configuration.addString(Name, "Title", "Title of the page", string.IsNullOrEmpty(settings.uiTitle) ? device.Name : settings.uiTitle);
         }
 
         public void retrieveAttributes()
         {
-            string title = (owner.nd.getString(Name) ?? string.Empty).Trim();
+            string title = (owner.Configuration.getString(Name) ?? string.Empty).Trim();
             if (title != string.Empty)
                 settings.uiTitle = title;
         }

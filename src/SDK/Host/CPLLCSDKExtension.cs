@@ -301,10 +301,10 @@ namespace SOLNOTEC.SDK.Host
       licenseDebug.onConsole = nOn ? toConsole : null;
 
       if (onConsole != null)
-        onConsole($"Debug State = {nOn}  nd = {nd != null}");
+        onConsole($"Debug State = {nOn}  nd = {Configuration != null}");
 
-      if (nd != null)
-        nd.onConsole = nOn ? toConsole : null;
+      if (Configuration != null)
+        Configuration.onConsole = nOn ? toConsole : null;
 
       debuggingChanged(nOn);
     }
@@ -381,7 +381,7 @@ namespace SOLNOTEC.SDK.Host
         // Cached only when the attribute changed, so an unchanged pass hands applyKey the
         // previously cached value.
         if (chg)
-          _licenseKey = nd.getString(AttrKeyLicense);
+          _licenseKey = Configuration.getString(AttrKeyLicense);
         licenseKey.applyKey(has, chg, _licenseKey);
       }
 
@@ -396,12 +396,12 @@ namespace SOLNOTEC.SDK.Host
       if (onConsole != null)
         onConsole($"--------establishConfiguration---------------");
 
-      CPLLCIO.fillIn(nd.Args.Definition.Items);
+      CPLLCIO.fillIn(Configuration.Args.Definition.Items);
 
       ConfigurationController
-        = new DelegateDataDrivenConfigurationController(nd.Args, func);
+        = new DelegateDataDrivenConfigurationController(Configuration.Args, func);
 
-      nd.ConfigurationController = ConfigurationController;
+      Configuration.ConfigurationController = ConfigurationController;
     }
 
     /// <summary>
@@ -453,7 +453,7 @@ namespace SOLNOTEC.SDK.Host
       if (onConsole != null)
         onConsole($"--------invalidIPAddress---------------");
 
-      CPLLCIO.invalidIPAddress(eDict, nd);
+      CPLLCIO.invalidIPAddress(eDict, Configuration);
     }
 
     protected void invalidUsernamePassword()
@@ -461,7 +461,7 @@ namespace SOLNOTEC.SDK.Host
       if (onConsole != null)
         onConsole($"--------invalidUsernamePassword---------------");
 
-      CPLLCIO.invalidUsernamePassword(eDict, nd);
+      CPLLCIO.invalidUsernamePassword(eDict, Configuration);
     }
 
     protected void invalidToken()
@@ -469,7 +469,7 @@ namespace SOLNOTEC.SDK.Host
       if (onConsole != null)
         onConsole($"--------invalidToken---------------");
 
-      CPLLCIO.invalidToken(eDict, nd);
+      CPLLCIO.invalidToken(eDict, Configuration);
     }
 
     protected void invalidURL()
@@ -477,7 +477,7 @@ namespace SOLNOTEC.SDK.Host
       if (onConsole != null)
         onConsole($"--------invalidURL---------------");
 
-      CPLLCIO.invalidURL(eDict, nd);
+      CPLLCIO.invalidURL(eDict, Configuration);
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
     /// </summary>
     void bondingRequest(string appId, string key, int port, int tvPort)
     {
-      string host = (nd.getString(PropertyKeys.Host) ?? string.Empty).Trim();
+      string host = (Configuration.getString(PropertyKeys.Host) ?? string.Empty).Trim();
       lock (linkLock)
         viera.Link(host, port, appId, key, tvPort);
     }

@@ -173,24 +173,24 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
 
       standardPromptsExtension();
 
-      nd.addString(AttrKeyBonjourName, "Name", "Bonjour Name", String.Empty);
-      nd.addString(AttrKeyIPAddresses, "Hosts", "Optional comma separated extra host names or IP addresses", string.Empty, false, false);
-      nd.addString(prefixTokenName(0), "Token Name", "Paired Token Name", String.Empty);
+      Configuration.addString(AttrKeyBonjourName, "Name", "Bonjour Name", String.Empty);
+      Configuration.addString(AttrKeyIPAddresses, "Hosts", "Optional comma separated extra host names or IP addresses", string.Empty, false, false);
+      Configuration.addString(prefixTokenName(0), "Token Name", "Paired Token Name", String.Empty);
       for (int k = 1; k <= 4; k++)
       {
-        nd.addString(prefixTokenName(k), $"Token Name {k}", $"Token Name {k} for Token {k}", String.Empty);
+        Configuration.addString(prefixTokenName(k), $"Token Name {k}", $"Token Name {k} for Token {k}", String.Empty);
       }
       // Default 55010, accepted range 1024 to 65535.
-      nd.addNumber(IndexTVPort, "Port", "TCP port for TV (10 digits special)", 55010, 1024, 65535);
+      Configuration.addNumber(IndexTVPort, "Port", "TCP port for TV (10 digits special)", 55010, 1024, 65535);
 
-      nd.addPolling(30, 30, 3600);
+      Configuration.addPolling(30, 30, 3600);
 
       // ----- internal
-      nd.addSaved<string>(SkipInvalidation, string.Empty);
-      nd.addSaved<string>(SkipInvalidationToken, string.Empty);
-      nd.addSaved<string>(SavedBonjourName, String.Empty);
+      Configuration.addSaved<string>(SkipInvalidation, string.Empty);
+      Configuration.addSaved<string>(SkipInvalidationToken, string.Empty);
+      Configuration.addSaved<string>(SavedBonjourName, String.Empty);
 
-      nd.errorsOn(ErrorKeyToken, new string[] { AttrKeyBonjourName });
+      Configuration.errorsOn(ErrorKeyToken, new string[] { AttrKeyBonjourName });
 
       endExtension(ApplyConfigurationItems);
     }
@@ -210,7 +210,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
         onConsole("----getHost----");
 
       return (from h in Enumerable.Range(0, 5)
-              select (nd.getString(prefixTokenName(h)) ?? string.Empty).Trim()).ToList();
+              select (Configuration.getString(prefixTokenName(h)) ?? string.Empty).Trim()).ToList();
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       if (onConsole != null)
         onConsole("----getTokenPair----");
 
-      return (from m in (nd.getString(AttrKeyIPAddresses) ?? string.Empty).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => !String.IsNullOrEmpty(s))
+      return (from m in (Configuration.getString(AttrKeyIPAddresses) ?? string.Empty).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => !String.IsNullOrEmpty(s))
               select new KeyValuePair<string, string>(VieraDisplay.appName(m), VieraDisplay.appFor(m))).ToList();
     }
 
@@ -246,7 +246,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
         // same pass.
         if (eDict.Count == 0)
         {
-          viera.pollingSeconds = nd.getPollingSeconds();
+          viera.pollingSeconds = Configuration.getPollingSeconds();
 
           display.build(getHost(), getTokenPair());
           goodLink();
@@ -294,16 +294,16 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       if (onConsole != null)
         onConsole("--------goodLink---------------");
 
-      string host = (nd.getString(PropertyKeys.Host) ?? string.Empty).Trim();
-      int port = (int)nd.getLong(PropertyKeys.Port);
-      int tvPort = (int)nd.getLong(IndexTVPort);
+      string host = (Configuration.getString(PropertyKeys.Host) ?? string.Empty).Trim();
+      int port = (int)Configuration.getLong(PropertyKeys.Port);
+      int tvPort = (int)Configuration.getLong(IndexTVPort);
       string url = $"{host}-{port}-{tvPort}";
       if (host == string.Empty || url == bondURL)
         return;
 
       // bondURL is left unchanged here, so the first pass after values are restored still queues
       // the connection.
-      if (!nd.isRestored)
+      if (!Configuration.isRestored)
       {
         if (onConsole != null)
           onConsole("--------delay for restore---------------");
@@ -315,8 +315,8 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
 
       // Host and name saved by pairComplete on an earlier pairing; empty strings before the first
       // pairing.
-      string s = nd.getSaved<string>(SkipInvalidation, string.Empty) ?? string.Empty;
-      string t = nd.getSaved<string>(SkipInvalidationToken, string.Empty) ?? string.Empty;
+      string s = Configuration.getSaved<string>(SkipInvalidation, string.Empty) ?? string.Empty;
+      string t = Configuration.getSaved<string>(SkipInvalidationToken, string.Empty) ?? string.Empty;
 
       // Runs on a pool thread so the configuration pass does not wait on the network.
       ThreadPool.QueueUserWorkItem(
@@ -336,8 +336,8 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       if (onConsole != null)
         onConsole("--------goodAuth---------------");
 
-      string tok = (nd.getString(AttrKeyBonjourName) ?? string.Empty).Trim();
-      string sto = nd.getSaved<string>(SavedBonjourName, String.Empty);
+      string tok = (Configuration.getString(AttrKeyBonjourName) ?? string.Empty).Trim();
+      string sto = Configuration.getSaved<string>(SavedBonjourName, String.Empty);
       if (sto == null)
         sto = string.Empty;
 
@@ -371,7 +371,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       // PIN; null only flags the field.
       if (res == true)
       {
-        nd.storeSaved(SavedBonjourName, tok, ConfigurationController);
+        Configuration.storeSaved(SavedBonjourName, tok, ConfigurationController);
       }
       else
       {
@@ -393,7 +393,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       if (releasing || viera.isPinShown)
         return;
 
-      nd.storeSaved(SavedBonjourName, string.Empty, ConfigurationController);
+      Configuration.storeSaved(SavedBonjourName, string.Empty, ConfigurationController);
 
       viera.requestPin("Enter it");
     }
@@ -406,8 +406,8 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       if (onConsole != null)
         onConsole("--------pairComplete---------------" + host);
 
-      nd.storeSaved(SkipInvalidation, host, ConfigurationController);
-      nd.storeSaved(SkipInvalidationToken, name, ConfigurationController);
+      Configuration.storeSaved(SkipInvalidation, host, ConfigurationController);
+      Configuration.storeSaved(SkipInvalidationToken, name, ConfigurationController);
     }
 
     void onError(string description)
