@@ -5,8 +5,8 @@
  * registers configuration fields before linking the SDK entity. Each configuration pass runs three
  * stages in order, each only if no errors were recorded: rebuild and connect, submit a PIN, and
  * publish the definition. Pairing state lives in saved values: the last accepted PIN entry and the
- * host and name reported on pairing. Those saved values are fed back into the next connection
- * attempt.
+ * application ID and key reported on pairing. Those saved values are fed back into the next
+ * connection attempt.
  */
 using System;
 using System.Linq;
@@ -65,7 +65,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
         viera.onUpdate = deviceUpdated;
         viera.onNotPaired = notPaired;
         viera.onPaired = pairComplete;
-        // Built with no hosts or tokens; the real lists are applied in ApplyConfigurationItems
+        // Built with no input names or apps; the real lists are applied in ApplyConfigurationItems
         // once configuration is valid.
         display.build(null, null);
         display.media.nodes[ctrlZone].Entity = ControllerId;
@@ -161,7 +161,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
 
     /// <summary>
     /// Registers the extension's fields between beginExtension and endExtension. The PIN entry, the
-    /// extra hosts and five token names at indexes 0 to 4 are user fields. The saved keys hold
+    /// extra apps and five input names at indexes 0 to 4 are user fields. The saved keys hold
     /// pairing state with no UI.
     /// </summary>
     void establishConfiguration()
@@ -173,57 +173,57 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
 
       standardPromptsExtension();
 
-      Configuration.addString(AttrKeyBonjourName, "Name", "Bonjour Name", String.Empty);
-      Configuration.addString(AttrKeyIPAddresses, "Hosts", "Optional comma separated extra host names or IP addresses", string.Empty, false, false);
-      Configuration.addString(prefixTokenName(0), "Token Name", "Paired Token Name", String.Empty);
+      Configuration.addString(AttrKeyPin, "Name", "Bonjour Name", String.Empty);
+      Configuration.addString(AttrKeyExtraApps, "Hosts", "Optional comma separated extra host names or IP addresses", string.Empty, false, false);
+      Configuration.addString(inputNameKey(0), "Token Name", "Paired Token Name", String.Empty);
       for (int k = 1; k <= 4; k++)
       {
-        Configuration.addString(prefixTokenName(k), $"Token Name {k}", $"Token Name {k} for Token {k}", String.Empty);
+        Configuration.addString(inputNameKey(k), $"Token Name {k}", $"Token Name {k} for Token {k}", String.Empty);
       }
       // Default 55010, accepted range 1024 to 65535.
-      Configuration.addNumber(IndexTVPort, "Port", "TCP port for TV (10 digits special)", 55010, 1024, 65535);
+      Configuration.addNumber(AttrKeyTVPort, "Port", "TCP port for TV (10 digits special)", 55010, 1024, 65535);
 
       Configuration.addPolling(30, 30, 3600);
 
       // ----- internal
-      Configuration.addSaved<string>(SkipInvalidation, string.Empty);
-      Configuration.addSaved<string>(SkipInvalidationToken, string.Empty);
-      Configuration.addSaved<string>(SavedBonjourName, String.Empty);
+      Configuration.addSaved<string>(SavedAppId, string.Empty);
+      Configuration.addSaved<string>(SavedAppKey, string.Empty);
+      Configuration.addSaved<string>(SavedPin, String.Empty);
 
-      Configuration.errorsOn(ErrorKeyToken, new string[] { AttrKeyBonjourName });
+      Configuration.errorsOn(ErrorKeyToken, new string[] { AttrKeyPin });
 
       endExtension(ApplyConfigurationItems);
     }
 
-    static string prefixTokenName(int t)
+    static string inputNameKey(int input)
     {
-      return $"{AttrKeyTokenPrefix}{t}";
+      return $"{AttrKeyInputNamePrefix}{input}";
     }
 
     /// <summary>
-    /// Returns the five token-name fields, indexes 0 to 4, trimmed. Missing values become empty
+    /// Returns the five input-name fields, indexes 0 to 4, trimmed. Missing values become empty
     /// strings, so the list always has five entries in order.
     /// </summary>
-    List<string> getHost()
+    List<string> getInputNames()
     {
       if (onConsole != null)
-        onConsole("----getHost----");
+        onConsole("----getInputNames----");
 
-      return (from h in Enumerable.Range(0, 5)
-              select (Configuration.getString(prefixTokenName(h)) ?? string.Empty).Trim()).ToList();
+      return (from input in Enumerable.Range(0, 5)
+              select (Configuration.getString(inputNameKey(input)) ?? string.Empty).Trim()).ToList();
     }
 
     /// <summary>
-    /// Splits the extra hosts field on commas or semicolons and drops blank entries; each entry
+    /// Splits the extra apps field on commas or semicolons and drops blank entries; each entry
     /// becomes its app name paired with its launch id: the id of a 'name=id' entry, else a known
     /// app's id, else empty. Example: "a, b=1;;c " gives a, b paired with 1, and c.
     /// </summary>
-    List<KeyValuePair<string, string>> getTokenPair()
+    List<KeyValuePair<string, string>> getExtraApps()
     {
       if (onConsole != null)
-        onConsole("----getTokenPair----");
+        onConsole("----getExtraApps----");
 
-      return (from m in (Configuration.getString(AttrKeyIPAddresses) ?? string.Empty).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => !String.IsNullOrEmpty(s))
+      return (from m in (Configuration.getString(AttrKeyExtraApps) ?? string.Empty).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => !String.IsNullOrEmpty(s))
               select new KeyValuePair<string, string>(VieraDisplay.appName(m), VieraDisplay.appFor(m))).ToList();
     }
 
@@ -248,7 +248,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
         {
           viera.pollingSeconds = Configuration.getPollingSeconds();
 
-          display.build(getHost(), getTokenPair());
+          display.build(getInputNames(), getExtraApps());
           goodLink();
         }
 
@@ -296,7 +296,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
 
       string host = (Configuration.getString(PropertyKeys.Host) ?? string.Empty).Trim();
       int port = (int)Configuration.getLong(PropertyKeys.Port);
-      int tvPort = (int)Configuration.getLong(IndexTVPort);
+      int tvPort = (int)Configuration.getLong(AttrKeyTVPort);
       string url = $"{host}-{port}-{tvPort}";
       if (host == string.Empty || url == bondURL)
         return;
@@ -313,16 +313,16 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
 
       bondURL = url;
 
-      // Host and name saved by pairComplete on an earlier pairing; empty strings before the first
-      // pairing.
-      string s = Configuration.getSaved<string>(SkipInvalidation, string.Empty) ?? string.Empty;
-      string t = Configuration.getSaved<string>(SkipInvalidationToken, string.Empty) ?? string.Empty;
+      // Application ID and key saved by pairComplete on an earlier pairing; empty strings before
+      // the first pairing.
+      string appId = Configuration.getSaved<string>(SavedAppId, string.Empty) ?? string.Empty;
+      string key = Configuration.getSaved<string>(SavedAppKey, string.Empty) ?? string.Empty;
 
       // Runs on a pool thread so the configuration pass does not wait on the network.
       ThreadPool.QueueUserWorkItem(
         new WaitCallback(delegate (object state)
         {
-          bondingRequest(s, t, port, tvPort);
+          bondingRequest(appId, key, port, tvPort);
       }), null);
     }
 
@@ -336,12 +336,12 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       if (onConsole != null)
         onConsole("--------goodAuth---------------");
 
-      string tok = (Configuration.getString(AttrKeyBonjourName) ?? string.Empty).Trim();
-      string sto = Configuration.getSaved<string>(SavedBonjourName, String.Empty);
-      if (sto == null)
-        sto = string.Empty;
+      string pin = (Configuration.getString(AttrKeyPin) ?? string.Empty).Trim();
+      string savedPin = Configuration.getSaved<string>(SavedPin, String.Empty);
+      if (savedPin == null)
+        savedPin = string.Empty;
 
-      if (tok == string.Empty || tok == sto)
+      if (pin == string.Empty || pin == savedPin)
         return;
 
       if (viera.host == string.Empty || !viera.isEncrypted || !viera.isReachable)
@@ -362,7 +362,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
         return;
       }
 
-      bool? res = viera.authorizePin(tok);
+      bool? res = viera.authorizePin(pin);
 
       if (onConsole != null)
         onConsole($"--------{module} viera.authorizePin  openness = {res}");
@@ -371,7 +371,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       // PIN; null only flags the field.
       if (res == true)
       {
-        Configuration.storeSaved(SavedBonjourName, tok, ConfigurationController);
+        Configuration.storeSaved(SavedPin, pin, ConfigurationController);
       }
       else
       {
@@ -393,7 +393,7 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
       if (releasing || viera.isPinShown)
         return;
 
-      Configuration.storeSaved(SavedBonjourName, string.Empty, ConfigurationController);
+      Configuration.storeSaved(SavedPin, string.Empty, ConfigurationController);
 
       viera.requestPin("Enter it");
     }
@@ -401,13 +401,13 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
     /// <summary>
     /// Saved values that goodLink passes to bondingRequest on the next connection.
     /// </summary>
-    void pairComplete(string host, string name)
+    void pairComplete(string appId, string key)
     {
       if (onConsole != null)
-        onConsole("--------pairComplete---------------" + host);
+        onConsole("--------pairComplete---------------" + appId);
 
-      Configuration.storeSaved(SkipInvalidation, host, ConfigurationController);
-      Configuration.storeSaved(SkipInvalidationToken, name, ConfigurationController);
+      Configuration.storeSaved(SavedAppId, appId, ConfigurationController);
+      Configuration.storeSaved(SavedAppKey, key, ConfigurationController);
     }
 
     void onError(string description)
@@ -426,18 +426,18 @@ namespace SOLNOTEC.SDK.Panasonic.Viera
     }
 
     // Device specific Configuration
-    const string IndexTVPort = "TVPort";
+    const string AttrKeyTVPort = "TVPort";
 
     // internal - saved no GUI
-    const string SavedBonjourName = "SavedBonjourName";
+    const string SavedPin = "SavedBonjourName";
 
-    const string SkipInvalidation = "SkipInvalidation";
-    const string SkipInvalidationToken = "SkipInvalidationToken";
-    const string AttrKeyIPAddresses = "HostNames";
+    const string SavedAppId = "SkipInvalidation";
+    const string SavedAppKey = "SkipInvalidationToken";
+    const string AttrKeyExtraApps = "HostNames";
 
-    const string AttrKeyBonjourName = "bonjourName";
+    const string AttrKeyPin = "bonjourName";
 
-    const string AttrKeyTokenPrefix = "tokenName";
+    const string AttrKeyInputNamePrefix = "tokenName";
 
     const string ErrorKeyToken = "uix.invalidToken";
   }
