@@ -40,7 +40,7 @@ namespace SOLNOTEC.SDK.EntityModel
 		public const string ceAlarmCleared = "ceAlarmCleared";
 		/// <summary>
 		/// Attribute key that exists only when _hasCode is true; RetrieveAttributes reads its
-		/// trimmed value into _armingLast, which is passed to the device as the code.
+		/// trimmed value into _securityCode, which is passed to the device as the code.
 		/// </summary>
 		public const string ioCode = "securityCode";
 		public const string cMode = "Arming Mode";
@@ -104,7 +104,7 @@ namespace SOLNOTEC.SDK.EntityModel
 
 		/// <summary>
 		/// Fixed at construction; decides whether the code attribute is added and whether
-		/// _armingLast can ever be non-empty.
+		/// _securityCode can ever be non-empty.
 		/// </summary>
 		private readonly bool _hasCode;
 		private readonly object _syncExtend = new object();
@@ -126,10 +126,9 @@ namespace SOLNOTEC.SDK.EntityModel
 		/// </summary>
 		private string _armingRequested;
 		/// <summary>
-		/// Holds the security code read from attributes, not a mode; an empty value means no code
-		/// is sent.
+		/// The security code read from attributes; an empty value means no code is sent.
 		/// </summary>
-		private string _armingLast;
+		private string _securityCode;
 		/// <summary>
 		/// Mode the device reported when the request was made, used by armingTimerCompare to tell
 		/// "not changed yet" from "changed".
@@ -350,7 +349,7 @@ namespace SOLNOTEC.SDK.EntityModel
 			enableDisableUI(_enableDisable?.State ?? true);
 
 			/* Custom attributes */
-			_armingLast = (_hasCode == true ? _owner.Configuration.getString(ioCode) ?? string.Empty : string.Empty).Trim();
+			_securityCode = (_hasCode == true ? _owner.Configuration.getString(ioCode) ?? string.Empty : string.Empty).Trim();
 			_arming.retrieveAttributes(_device.isAvailable == true ? securityMode() : string.Empty);
 
 			/* Reset any events fired */
@@ -578,10 +577,10 @@ namespace SOLNOTEC.SDK.EntityModel
 		/// </summary>
 		private void securityMode(string value)
 		{
-			onConsole?.Invoke(SOLNOTECStatic.mPle + _device.Name + SOLNOTECStatic.mAi + value + SOLNOTECStatic.mAg + (string.IsNullOrEmpty(_armingLast) ? string.Empty : "****"));
+			onConsole?.Invoke(SOLNOTECStatic.mPle + _device.Name + SOLNOTECStatic.mAi + value + SOLNOTECStatic.mAg + (string.IsNullOrEmpty(_securityCode) ? string.Empty : "****"));
 
 			var sec = _device.Capabilities.securitySystem;
-			var code = string.IsNullOrEmpty(_armingLast) == true ? null : _armingLast;
+			var code = string.IsNullOrEmpty(_securityCode) == true ? null : _securityCode;
 
 			if (sec is null)
 			{
@@ -1050,10 +1049,10 @@ namespace SOLNOTEC.SDK.EntityModel
 		#endregion
 
 		#region Callbacks
-		private void uiEnableDisableChanged(bool b)
+		private void uiEnableDisableChanged(bool state)
 		{
-			onConsole?.Invoke(string.Format(SOLNOTECStatic.mBr, SOLNOTECStatic.mNr, _device.Name, b));
-			enableDisableUI(b);
+			onConsole?.Invoke(string.Format(SOLNOTECStatic.mBr, SOLNOTECStatic.mNr, _device.Name, state));
+			enableDisableUI(state);
 		}
 		/// <summary>
 		/// Both lock callbacks copy the PIN state into settings so the next page build passes the
@@ -1075,16 +1074,16 @@ namespace SOLNOTEC.SDK.EntityModel
 		/// and no request is recorded. The pending request is recorded before sending, so an update
 		/// the device raises while handling the command already sees it in armingTimerCompare.
 		/// </summary>
-		private void uiArmingChanged(string hashtagSG)
+		private void uiArmingChanged(string mode)
 		{
-			onConsole?.Invoke($"{SOLNOTECStatic.mNr}{_device.Name}{SOLNOTECStatic.mAo}{hashtagSG}{SOLNOTECStatic.mAl}{_settings.isDevice}");
+			onConsole?.Invoke($"{SOLNOTECStatic.mNr}{_device.Name}{SOLNOTECStatic.mAo}{mode}{SOLNOTECStatic.mAl}{_settings.isDevice}");
 			_pinCode?.timerExtend();
 			if (_settings.isDevice == false)
 			{
 				return;
 			}
-			armingTimerStart(hashtagSG);
-			securityMode(hashtagSG);
+			armingTimerStart(mode);
+			securityMode(mode);
 		}
 		#endregion
 	}

@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.EntityModel
   {
     #region Enums
 
-    // The Securtiy System Alarm Type
+    // The Security System Alarm Type
     public enum Alarm
     {
       Burglar,
@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.EntityModel
       onConsole?.Invoke($"establishSetAlarms for {Device.Name}");
       try
       {
-        var securitySystem = SOLNOTECSecuritySystem();
+        var securitySystem = securitySystemCapability();
 
         // All five actions are removed first, so the method can run again without duplicating an
         // action or keeping one whose capability flag has become false.
@@ -88,10 +88,10 @@ namespace SOLNOTEC.SDK.EntityModel
 
     private void ArmingAlarm()
     {
-      onConsole?.Invoke($"{Device.Name} Arming Alarm {SOLNOTECSecuritySystem().armingMode}");
+      onConsole?.Invoke($"{Device.Name} Arming Alarm {securitySystemCapability().armingMode}");
       // For example, when the arming mode is None, the burglar action only logs the mode and
       // returns, so no flag changes and Update is not called.
-      if (SOLNOTECSecuritySystem().armingMode == SOLNOTECSecuritySystemArmingMode.None)
+      if (securitySystemCapability().armingMode == SOLNOTECSecuritySystemArmingMode.None)
         return;
       setAlarm(Alarm.Burglar);
     }
@@ -107,7 +107,7 @@ namespace SOLNOTEC.SDK.EntityModel
       // as it is and skips Update.
       if (!Entity().isLicensed || !Device.isAvailable)
         return;
-      var s = SOLNOTECSecuritySystem();
+      var s = securitySystemCapability();
       switch (alarm)
       {
         case Alarm.Burglar: s.isBurglarAlarmActive = true; break;
@@ -126,7 +126,7 @@ namespace SOLNOTEC.SDK.EntityModel
       onConsole?.Invoke($"clearAlarms {Device.Name} Licensed:{Entity().isLicensed} Available:{Device.isAvailable}");
       if (!Entity().isLicensed || !Device.isAvailable)
         return;
-      var s = SOLNOTECSecuritySystem();
+      var s = securitySystemCapability();
       // All alarms are cleared together along with the summary flag; this class offers no way to
       // clear one alarm alone.
       s.isBurglarAlarmActive = false;
@@ -141,7 +141,7 @@ namespace SOLNOTEC.SDK.EntityModel
     /// Casts Device and reads its security-system capability again on every call instead of keeping
     /// a reference.
     /// </summary>
-    private SOLNOTECSecuritySystem SOLNOTECSecuritySystem() => (Device as SOLNOTECSecuritySystemDevice).Capabilities.securitySystem;
+    private SOLNOTECSecuritySystem securitySystemCapability() => (Device as SOLNOTECSecuritySystemDevice).Capabilities.securitySystem;
 
     #endregion Alarm Setting
   }
