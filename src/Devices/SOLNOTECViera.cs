@@ -723,7 +723,7 @@ namespace SOLNOTEC.Devices
 
             lock (_stateLock)
             {
-                if (_repeatTimer == null || (object)_repeatTimer != (object)timer)
+                if (_repeatTimer == null || _repeatTimer != timer)
                     return;
 
                 if (++_repeatCount > 40)
@@ -746,7 +746,7 @@ namespace SOLNOTEC.Devices
                     // Checked again inside the queued action because stopRepeat or a new key may
                     // have replaced the timer while the action waited.
                     lock (_stateLock)
-                        current = (_repeatTimer != null && (object)_repeatTimer == (object)timer);
+                        current = (_repeatTimer != null && _repeatTimer == timer);
                     if (current)
                         sendKey(key);
                 }
@@ -819,10 +819,10 @@ namespace SOLNOTEC.Devices
 
             // 16-character IDs get a different prefix from all others; the resulting string is
             // escaped and sent as X_Data.
-            string xrc = (id.Length == 16) ? @"050000 01 " + id : @"040000 00 " + id;
+            string data = (id.Length == 16) ? @"050000 01 " + id : @"040000 00 " + id;
 
             return _soap(cNrc, cUrnRemote, @"X_LaunchApp",
-                         @"<X_Data>" + SecurityElement.Escape(xrc) + @"</X_Data>", true) != null;
+                         @"<X_Data>" + SecurityElement.Escape(data) + @"</X_Data>", true) != null;
         }
 
         /// <summary>
@@ -863,7 +863,7 @@ namespace SOLNOTEC.Devices
 
             // Clamps to 0..100, so 150 becomes 100 and -5 becomes 0; rendering commands are sent
             // unencrypted.
-            level = Math.Max(0, Math.Min(100, level));
+            level = Math.Max(0, Math.Min(VieraDisplay.cMaxVolume, level));
             _enqueue(() => _soap(cDmr, cUrnRendering, @"SetVolume",
                                  @"<InstanceID>0</InstanceID><Channel>Master</Channel><DesiredVolume>"
                                  + level.ToString(CultureInfo.InvariantCulture) + @"</DesiredVolume>", false));
@@ -1389,8 +1389,8 @@ namespace SOLNOTEC.Devices
                 if (_disposed || string.IsNullOrEmpty(body))
                     return;
 
-                string base_ = (path ?? string.Empty).TrimEnd('/');
-                base_ = base_.Substring(base_.LastIndexOf('/') + 1);
+                string service = (path ?? string.Empty).TrimEnd('/');
+                service = service.Substring(service.LastIndexOf('/') + 1);
 
                 bool changed = false;
                 if (!isReachable)
@@ -1399,7 +1399,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
 
-                if (base_ == @"nrc")
+                if (service == @"nrc")
                 {
                     string state = value(body, @"EventLogList").ToLowerInvariant();
                     if (state != string.Empty)
@@ -1409,7 +1409,7 @@ namespace SOLNOTEC.Devices
                         changed = display.setSession(state == @"power_on");
                     }
                 }
-                else if (base_ == @"dmr")
+                else if (service == @"dmr")
                 {
                     string lastChange = value(body, @"LastChange");
                     if (lastChange != string.Empty)

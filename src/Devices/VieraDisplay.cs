@@ -88,9 +88,9 @@ namespace SOLNOTEC.Devices
         public SOLNOTECMediaPlayback playback { get { return this.Capabilities.mediaPlayback; } }
         public SOLNOTECViera viera { get { return this.controller; } }
 
-        private System.Action<SOLNOTECCommandFunction> keyAction(string b)
+        private System.Action<SOLNOTECCommandFunction> keyAction(string key)
         {
-            return (function) => { this.sendKey(b, function); };
+            return (function) => { this.sendKey(key, function); };
         }
 
         // Declare the audio range (0..1) and compile the source routes from the input names and apps.
@@ -143,7 +143,7 @@ namespace SOLNOTEC.Devices
             {
                 if (vLevel >= 0 && vLevel <= cMaxVolume)
                 {
-                    double relative = vLevel / 100.0;     // the 0..1 convention
+                    double relative = vLevel / (double)cMaxVolume;     // the 0..1 convention
 
                     if (System.Math.Abs(this.audio.relative - relative) > 0.0001)
                     {
@@ -180,13 +180,13 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void sendKey(string b, SOLNOTECCommandFunction d)
+        private void sendKey(string key, SOLNOTECCommandFunction function)
         {
-            this.onConsole?.Invoke(string.Format(CSecureProvider.nge(cNoteKey), b, d));
+            this.onConsole?.Invoke(string.Format(CSecureProvider.nge(cNoteKey), key, function));
 
-            this.controller.key(b, d);
+            this.controller.key(key, function);
 
-            if (d != SOLNOTECCommandFunction.High && !this.controller.isListening)
+            if (function != SOLNOTECCommandFunction.High && !this.controller.isListening)
             {
                 this.controller.refreshAudio();
             }
@@ -503,13 +503,13 @@ namespace SOLNOTEC.Devices
         }
 
         // The app id stored for an app node.
-        private bool tryGetAppId(string b, out string d)
+        private bool tryGetAppId(string node, out string appId)
         {
-            this.onConsole?.Invoke(CSecureProvider.nge(cNoteResolve) + b);
+            this.onConsole?.Invoke(CSecureProvider.nge(cNoteResolve) + node);
 
             lock (this.sync)
             {
-                return this.appIds.TryGetValue(b, out d);
+                return this.appIds.TryGetValue(node, out appId);
             }
         }
 
@@ -529,23 +529,23 @@ namespace SOLNOTEC.Devices
         }
 
         // Declare the source on both the video route and the audio route.
-        private void setActiveRoutes(string b)
+        private void setActiveRoutes(string source)
         {
-            this.onConsole?.Invoke(CSecureProvider.nge(cNoteActive) + b);
+            this.onConsole?.Invoke(CSecureProvider.nge(cNoteActive) + source);
 
             this.media.activeRoutes = new Dictionary<string, SOLNOTECMediaDeviceActiveRoute>
             {
-                { CSecureProvider.nge(cNodeVideo), new SOLNOTECMediaDeviceActiveRoute { Video = b, Audio = b } },
-                { CSecureProvider.nge(cNodeAudio), new SOLNOTECMediaDeviceActiveRoute { Video = string.Empty, Audio = b } }
+                { CSecureProvider.nge(cNodeVideo), new SOLNOTECMediaDeviceActiveRoute { Video = source, Audio = source } },
+                { CSecureProvider.nge(cNodeAudio), new SOLNOTECMediaDeviceActiveRoute { Video = string.Empty, Audio = source } }
             };
         }
 
         // Select a source node: the tuner and HDMI inputs by key, an app by launching it.
-        private void route(Dictionary<string, SOLNOTECMediaDeviceActiveRoute> b)
+        private void route(Dictionary<string, SOLNOTECMediaDeviceActiveRoute> routes)
         {
-            this.onConsole?.Invoke(string.Format(CSecureProvider.nge(cNoteSwitch), b == null ? 0 : b.Count));
+            this.onConsole?.Invoke(string.Format(CSecureProvider.nge(cNoteSwitch), routes == null ? 0 : routes.Count));
 
-            if (b == null)
+            if (routes == null)
             {
                 return;
             }
@@ -554,12 +554,12 @@ namespace SOLNOTEC.Devices
             string audioSource = null;
             SOLNOTECMediaDeviceActiveRoute requested;
 
-            if (b.TryGetValue(CSecureProvider.nge(cNodeVideo), out requested) && requested != null)
+            if (routes.TryGetValue(CSecureProvider.nge(cNodeVideo), out requested) && requested != null)
             {
                 videoSource = !string.IsNullOrEmpty(requested.Video) ? requested.Video : requested.Audio;
             }
 
-            if (b.TryGetValue(CSecureProvider.nge(cNodeAudio), out requested) && requested != null)
+            if (routes.TryGetValue(CSecureProvider.nge(cNodeAudio), out requested) && requested != null)
             {
                 audioSource = !string.IsNullOrEmpty(requested.Audio) ? requested.Audio : requested.Video;
             }
@@ -592,7 +592,7 @@ namespace SOLNOTEC.Devices
             }
             else if (target.StartsWith(CSecureProvider.nge(cNodePrefixHdmi)))
             {
-                this.controller.key(CSecureProvider.nge(cKeyHdmi) + target.Substring(4), SOLNOTECCommandFunction.Pulse);
+                this.controller.key(CSecureProvider.nge(cKeyHdmi) + target.Substring(CSecureProvider.nge(cNodePrefixHdmi).Length), SOLNOTECCommandFunction.Pulse);
             }
             else
             {
@@ -621,66 +621,66 @@ namespace SOLNOTEC.Devices
             this.controller.onUpdate?.Invoke(this);
         }
 
-        // onPoweron
+        // power.onOn
         private void powerOn()
         {
             this.setPower(true);
         }
 
-        // onPoweroff
+        // power.onOff
         private void powerOff()
         {
             this.setPower(false);
         }
 
-        // onPowertoggle
+        // power.onToggle
         private void powerToggle()
         {
             this.controller.key(CSecureProvider.nge(cKeyPower), SOLNOTECCommandFunction.Pulse);
         }
 
-        // onAdjustRaise
-        private void volumeUp(SOLNOTECCommandFunction b)
+        // audio.onRaise
+        private void volumeUp(SOLNOTECCommandFunction function)
         {
-            this.sendKey(CSecureProvider.nge(cKeyVolUp), b);
+            this.sendKey(CSecureProvider.nge(cKeyVolUp), function);
         }
 
-        // onAdjustLower
-        private void volumeDown(SOLNOTECCommandFunction b)
+        // audio.onLower
+        private void volumeDown(SOLNOTECCommandFunction function)
         {
-            this.sendKey(CSecureProvider.nge(cKeyVolDown), b);
+            this.sendKey(CSecureProvider.nge(cKeyVolDown), function);
         }
 
-        // onSetLevel — relative value arrives in the 0..1 space declared in build().
-        private void setRelativeVolume(double b)
+        // audio.onSetRelative — relative value arrives in the 0..1 space declared in build().
+        private void setRelativeVolume(double relative)
         {
-            this.controller.setVolume((int)System.Math.Round(b * 100.0));
+            this.controller.setVolume((int)System.Math.Round(relative * cMaxVolume));
         }
 
-        // onSetMuted
+        // audio.onMute
         private void mute()
         {
             this.controller.setMute(true);
         }
 
-        // onSetUnmuted
+        // audio.onUnmute
         private void unmute()
         {
             this.controller.setMute(false);
         }
 
-        // onSetMuteToggle
+        // audio.onToggleMute
         private void toggleMute()
         {
             this.controller.key(CSecureProvider.nge(cKeyMute), SOLNOTECCommandFunction.Pulse);
         }
 
-        // onNumber — digit keys 0..9 only.
-        private void number(long b, SOLNOTECCommandFunction d)
+        // keypad.onNumber — digit keys 0..9 only.
+        private void number(long digit, SOLNOTECCommandFunction function)
         {
-            if (b >= 0 && b <= 9)
+            if (digit >= 0 && digit <= 9)
             {
-                this.controller.key(string.Format(CSecureProvider.nge(cKeyDigit), b), d);
+                this.controller.key(string.Format(CSecureProvider.nge(cKeyDigit), digit), function);
             }
         }
     }

@@ -60,14 +60,14 @@ namespace SOLNOTEC.Devices
             }
 
             int i;
-            byte[] com = new byte[16];
+            byte[] key = new byte[16];
 
             for (i = 0; i < 16; i += 4)
             {
-                com[i] = (byte)~raw[i + 3];
-                com[i + 1] = (byte)~raw[i + 2];
-                com[i + 2] = (byte)~raw[i + 1];
-                com[i + 3] = (byte)~raw[i];
+                key[i] = (byte)~raw[i + 3];
+                key[i + 1] = (byte)~raw[i + 2];
+                key[i + 2] = (byte)~raw[i + 1];
+                key[i + 3] = (byte)~raw[i];
             }
 
             byte[] hmac = new byte[32];
@@ -82,7 +82,7 @@ namespace SOLNOTEC.Devices
 
             VieraKeys keys = new VieraKeys();
 
-            keys.setKey(com);
+            keys.setKey(key);
             keys.setIv(raw);
             keys.setHmac(hmac);
 
@@ -91,35 +91,35 @@ namespace SOLNOTEC.Devices
 
         // Derive the three arrays from a Base64 16-byte session key: the key swaps the halves of
         // each 4-byte group, the IV is the session key, the HMAC key is the session key twice.
-        public static VieraKeys forSession(string keyword)
+        public static VieraKeys forSession(string sessionKey)
         {
-            byte[] kt = fromBase64(keyword);
+            byte[] raw = fromBase64(sessionKey);
             byte[] hmac;
 
-            if (kt == null || kt.Length != 16)
+            if (raw == null || raw.Length != 16)
             {
                 return null;
             }
 
-            byte[] state = new byte[16];
+            byte[] key = new byte[16];
 
             for (int i = 0; i < 16; i += 4)
             {
-                state[i] = kt[i + 2];
-                state[i + 1] = kt[i + 3];
-                state[i + 2] = kt[i];
-                state[i + 3] = kt[i + 1];
+                key[i] = raw[i + 2];
+                key[i + 1] = raw[i + 3];
+                key[i + 2] = raw[i];
+                key[i + 3] = raw[i + 1];
             }
 
             hmac = new byte[32];
 
-            Buffer.BlockCopy(kt, 0, hmac, 0, 16);
-            Buffer.BlockCopy(kt, 0, hmac, 16, 16);
+            Buffer.BlockCopy(raw, 0, hmac, 0, 16);
+            Buffer.BlockCopy(raw, 0, hmac, 16, 16);
 
             VieraKeys keys = new VieraKeys();
 
-            keys.setKey(state);
-            keys.setIv(kt);
+            keys.setKey(key);
+            keys.setIv(raw);
             keys.setHmac(hmac);
 
             return keys;
@@ -143,12 +143,12 @@ namespace SOLNOTEC.Devices
         // appended, all Base64.
         public string encrypt(string text)
         {
-            byte[] com, cipherText, mac;
+            byte[] plain, cipherText, mac;
 
             byte[] tInBlob = Encoding.UTF8.GetBytes(text ?? string.Empty);
 
             int iBodyLen = 16 + tInBlob.Length;
-            com = new byte[iBodyLen + (16 - (iBodyLen % 16))];
+            plain = new byte[iBodyLen + (16 - (iBodyLen % 16))];
 
             byte[] tRandom = new byte[12];
             RandomNumberGenerator rng = RandomNumberGenerator.Create();
@@ -165,14 +165,14 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            System.Buffer.BlockCopy(tRandom, 0, com, 0, 12);
+            System.Buffer.BlockCopy(tRandom, 0, plain, 0, 12);
 
-            com[12] = (byte)(tInBlob.Length >> 24);
-            com[13] = (byte)(tInBlob.Length >> 16);
-            com[14] = (byte)(tInBlob.Length >> 8);
-            com[15] = (byte)(tInBlob.Length);
+            plain[12] = (byte)(tInBlob.Length >> 24);
+            plain[13] = (byte)(tInBlob.Length >> 16);
+            plain[14] = (byte)(tInBlob.Length >> 8);
+            plain[15] = (byte)(tInBlob.Length);
 
-            System.Buffer.BlockCopy(tInBlob, 0, com, 16, tInBlob.Length);
+            System.Buffer.BlockCopy(tInBlob, 0, plain, 16, tInBlob.Length);
 
             Aes cipher = this.createAes();
 
@@ -182,7 +182,7 @@ namespace SOLNOTEC.Devices
 
                 try
                 {
-                    cipherText = encryptor.TransformFinalBlock(com, 0, com.Length);
+                    cipherText = encryptor.TransformFinalBlock(plain, 0, plain.Length);
                 }
                 finally
                 {
@@ -214,12 +214,12 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            byte[] state = new byte[cipherText.Length + mac.Length];
+            byte[] result = new byte[cipherText.Length + mac.Length];
 
-            System.Buffer.BlockCopy(cipherText, 0, state, 0, cipherText.Length);
-            System.Buffer.BlockCopy(mac, 0, state, cipherText.Length, mac.Length);
+            System.Buffer.BlockCopy(cipherText, 0, result, 0, cipherText.Length);
+            System.Buffer.BlockCopy(mac, 0, result, cipherText.Length, mac.Length);
 
-            return Convert.ToBase64String(state);
+            return Convert.ToBase64String(result);
         }
 
         // Decrypt a Base64 reply body. Null on a malformed body; the text follows the 16-byte
