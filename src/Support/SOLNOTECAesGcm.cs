@@ -30,12 +30,12 @@ namespace SOLNOTEC.Support
         byte[] s = ghash(h, aad ?? new byte[0], cipher);
         // Holds the whole result, ciphertext followed by the tag; plain of 20 bytes gives 36
         // bytes.
-        byte[] tag = new byte[cipher.Length + tagLength];
+        byte[] result = new byte[cipher.Length + tagLength];
         for (int k = 0; k < tagLength; k++)
           ek[k] ^= s[k];
-        Buffer.BlockCopy(cipher, 0, tag, 0, cipher.Length);
-        Buffer.BlockCopy(ek, 0, tag, cipher.Length, tagLength);
-        return tag;
+        Buffer.BlockCopy(cipher, 0, result, 0, cipher.Length);
+        Buffer.BlockCopy(ek, 0, result, cipher.Length, tagLength);
+        return result;
       }
     }
 
@@ -154,8 +154,8 @@ namespace SOLNOTEC.Support
     {
       ulong curHigh = 0,
             curLow = 0;
-      ulong blkNextHigh = h0,
-            tNextLow = h1;
+      ulong nextHigh = h0,
+            nextLow = h1;
       for (int bit = 0; bit < 128; bit++)
       {
         bool bitSet = bit < 64
@@ -163,14 +163,14 @@ namespace SOLNOTEC.Support
           : ((y1 >> (127 - bit)) & 1) == 1;
         if (bitSet)
         {
-          curHigh ^= blkNextHigh;
-          curLow ^= tNextLow;
+          curHigh ^= nextHigh;
+          curLow ^= nextLow;
         }
-        ulong shiftedSide = tNextLow & 1;
-        tNextLow = (tNextLow >> 1) | (blkNextHigh << 63);
-        blkNextHigh >>= 1;
-        if (shiftedSide == 1)
-          blkNextHigh ^= 0xE100000000000000;
+        ulong lowBit = nextLow & 1;
+        nextLow = (nextLow >> 1) | (nextHigh << 63);
+        nextHigh >>= 1;
+        if (lowBit == 1)
+          nextHigh ^= 0xE100000000000000;
       }
       y0 = curHigh;
       y1 = curLow;

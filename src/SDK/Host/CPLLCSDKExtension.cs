@@ -252,15 +252,15 @@ namespace SOLNOTEC.SDK.Host
     /// If called from inside link, thrVersion follows the new version, so a later linkAgain from
     /// that same link is still allowed.
     /// </summary>
-    void changeVersion(bool rele)
+    void changeVersion(bool release)
     {
       if (onConsole != null)
-        onConsole($"--------changeVersion releasing={rele}---------------");
+        onConsole($"--------changeVersion releasing={release}---------------");
 
       SOLNOTECPolling p;
       lock (polLock)
       {
-        if (rele)
+        if (release)
           releasing = true;
 
         ++polVersion;
@@ -293,20 +293,20 @@ namespace SOLNOTEC.SDK.Host
     {
       // Reads the switch's current isOn instead of the argument, so the state applied is whatever
       // the switch holds when the handler runs.
-      bool nOn = licenseDebug.isOn;
+      bool isOn = licenseDebug.isOn;
 
-      isTesting = nOn;
-      Settings.isTesting = nOn;
+      isTesting = isOn;
+      Settings.isTesting = isOn;
 
-      licenseDebug.onConsole = nOn ? toConsole : null;
+      licenseDebug.onConsole = isOn ? toConsole : null;
 
       if (onConsole != null)
-        onConsole($"Debug State = {nOn}  nd = {Configuration != null}");
+        onConsole($"Debug State = {isOn}  nd = {Configuration != null}");
 
       if (Configuration != null)
-        Configuration.onConsole = nOn ? toConsole : null;
+        Configuration.onConsole = isOn ? toConsole : null;
 
-      debuggingChanged(nOn);
+      debuggingChanged(isOn);
     }
 
     public virtual void debuggingChanged(bool on)
@@ -429,18 +429,18 @@ namespace SOLNOTEC.SDK.Host
         }
         if (linking)
         {
-          System.Collections.Generic.List<string> h = new System.Collections.Generic.List<string>();
+          System.Collections.Generic.List<string> keys = new System.Collections.Generic.List<string>();
 
           foreach (System.Collections.Generic.KeyValuePair<string, string> kvp in eDict)
           {
             if (kvp.Value == "uix.linkAgain")
-              h.Add(kvp.Key);
+              keys.Add(kvp.Key);
           }
 
-          foreach (string s in h)
+          foreach (string s in keys)
             eDict.Remove(s);
 
-          if (h.Count > 0 && onConsole != null)
+          if (keys.Count > 0 && onConsole != null)
             onConsole($"<<<<<<<<<<<<<<<<<<<<<<lGood Link removing error<<<<<<<<<<<<<<<<<<<");
         }
       }
