@@ -129,8 +129,15 @@ namespace TvStandIn
         }
 
         string body;
-        using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-          body = reader.ReadToEnd();
+        try
+        {
+          using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+            body = reader.ReadToEnd();
+        }
+        catch (Exception e) when (e is ObjectDisposedException || e is HttpListenerException || e is IOException)
+        {
+          continue;
+        }
 
         int status = 200;
         string reply = string.Empty;
@@ -154,10 +161,17 @@ namespace TvStandIn
         }
 
         byte[] bytes = Encoding.UTF8.GetBytes(reply);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "text/xml; charset=\"utf-8\"";
-        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        context.Response.Close();
+        try
+        {
+          context.Response.StatusCode = status;
+          context.Response.ContentType = "text/xml; charset=\"utf-8\"";
+          context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+          context.Response.Close();
+        }
+        catch (Exception e) when (e is ObjectDisposedException || e is HttpListenerException || e is IOException)
+        {
+          continue;
+        }
 
         if (subscribed != null)
           notify(subscribed.Substring(0, 3), subscribed.Substring(4));
